@@ -20,6 +20,7 @@ using System.Text;
 using System.Net.Mail;
 using System.Web.Hosting;
 using DateTime=System.DateTime;
+using Report = net.windward.api.csharp.Report;
 using Kailua.net.windward.utils;
 
 namespace obviLor.BusinessLogic

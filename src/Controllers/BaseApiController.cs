@@ -16,7 +16,6 @@ using obviLor.Models;
 using obviLor.Exceptions;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.Owin;
-using Microsoft.Owin.Security.OAuth;
 using obviLor.Controllers.Managers;
 
 namespace obviLor.Controllers

@@ -37,7 +37,7 @@ namespace obviLor.Controllers
             if (!hasPermForAction)
                 throw CapabilityException("User does not have permissions to read on given folder.");
 
-            var podFiles = PodMgr.Instance.getPodFiles(path, includeSize: true, setLastAccess: true);
+            var podFiles = PodMgr.Instance.getPodFiles(path, deep: true, purify: true);
             return Ok(podFiles);
         }
 
@@ -60,7 +60,7 @@ namespace obviLor.Controllers
             if (!hasPermForAction)
                 throw CapabilityException("User does not have permissions to read on given folder.");
 
-            var podFiles = PodMgr.Instance.getPodFilesPaged(path, includeSize: true, pageSize: pageSize, startIndex: startIndex, setLastAccess: true);
+            var podFiles = PodMgr.Instance.getPodFilesPaged(path, deep: true, pageSize: pageSize, startIndex: startIndex, purify: true);
             return Ok(podFiles);
         }
 
@@ -102,7 +102,7 @@ namespace obviLor.Controllers
             if (!hasPermForAction)
                 throw CapabilityException("User does not have permissions to read on given pod.");
 
-            var podFile = PodMgr.Instance.getPodFile(id, includeSize: true, setLastAccess: true);
+            var podFile = PodMgr.Instance.getPodFile(id, deep: true, purify: true);
             return podFile;
         }
 

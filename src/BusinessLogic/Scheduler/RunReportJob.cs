@@ -2,6 +2,7 @@ using log4net;
 using obviLor.Models;
 using Quartz;
 using System;
+using System.Threading.Tasks;
 using obviLor.Controllers.Managers;
 
 namespace obviLor.BusinessLogic.Scheduler
@@ -10,7 +11,7 @@ namespace obviLor.BusinessLogic.Scheduler
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(RunReportJob));
 
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             // Expects the job data map to hold "reportOptions", "storageBasePath" and "userName";
             // a missing or mistyped entry fails here.
@@ -22,6 +23,7 @@ namespace obviLor.BusinessLogic.Scheduler
             string storageBasePath = (string)context.JobDetail.JobDataMap["storageBasePath"];
             string username = (string)context.JobDetail.JobDataMap["userName"];
             ReportMgr.Instance.runReport(options, instanceId, storageBasePath, username, true);
+            return Task.CompletedTask;
         }
     }
 }

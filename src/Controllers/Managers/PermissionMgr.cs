@@ -1,4 +1,3 @@
-using obviLor.Json;
 using obviLor.Models;
 using Newtonsoft.Json;
 using System;

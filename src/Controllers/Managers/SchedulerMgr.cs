@@ -55,8 +55,8 @@ namespace obviLor.Controllers.Managers
 			};
 
 			ISchedulerFactory factory = new StdSchedulerFactory (props);
-			scheduler = factory.GetScheduler();
-			scheduler.Start();
+			scheduler = factory.GetScheduler().GetAwaiter().GetResult();
+			scheduler.Start().GetAwaiter().GetResult();
 
 			// reschedule reports already in database
 			rescheduleReports();
@@ -66,7 +66,7 @@ namespace obviLor.Controllers.Managers
 		{
 			if (scheduler != null) 
 			{
-				scheduler.Shutdown ();
+				scheduler.Shutdown ().GetAwaiter().GetResult();
 				scheduler = null;
 			}
 		}
@@ -104,7 +104,7 @@ namespace obviLor.Controllers.Managers
 					++triggerId;
 
 					// schedule report job with quartz
-					scheduler.ScheduleJob(job, trigger);
+					scheduler.ScheduleJob(job, trigger).GetAwaiter().GetResult();
 				}
 
 			}
@@ -220,7 +220,7 @@ namespace obviLor.Controllers.Managers
 						.Build ();
 
 					// delete origianl job and trigger
-					scheduler.DeleteJob (job.Key);
+					scheduler.DeleteJob (job.Key).GetAwaiter().GetResult();
 
 					ITrigger trigger = TriggerBuilder.Create()
 						.WithIdentity(oldReport.Id + ".trigger." + triggerId, username)
@@ -229,7 +229,7 @@ namespace obviLor.Controllers.Managers
 						.Build();
 
 					// schedule report job with quartz
-					scheduler.ScheduleJob(job, trigger);
+					scheduler.ScheduleJob(job, trigger).GetAwaiter().GetResult();
 	
 					++triggerId;
 				}
@@ -383,7 +383,7 @@ namespace obviLor.Controllers.Managers
 						.WithIdentity (report.Id + "." + triggerId, username)
 						.Build();
 
-					scheduler.DeleteJob (job.Key);
+					scheduler.DeleteJob (job.Key).GetAwaiter().GetResult();
 					++triggerId;
 				}
 				deleteScheduledReportDb (id);
@@ -437,7 +437,7 @@ namespace obviLor.Controllers.Managers
 					++triggerId;
 
 					// schedule report job with quartz
-					scheduler.ScheduleJob(job, trigger);
+					scheduler.ScheduleJob(job, trigger).GetAwaiter().GetResult();
 				}
 			}
 		}

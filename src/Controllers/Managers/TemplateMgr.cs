@@ -912,7 +912,7 @@ namespace obviLor.Controllers.Managers
             FileInfo fi = new FileInfo(templateFileName);
             using (FileStream templateFile = fi.Open(FileMode.Open))
             {
-                TemplateMetrics metrics = Report.GetMetrics(templateFile);
+                TemplateMetrics metrics = net.windward.api.csharp.Report.GetMetrics(templateFile);
                 bool hasLocalImports = HasLocalImports(metrics.Tags);
                 bool hasLocalDS = HasLocalDS(metrics.TemplateDatasources);
                 // The local-references flag is set true if either check finds a local import or a

@@ -1,0 +1,1 @@
+<%@ Application Inherits="obviLor.WebApiApplication" Language="C#" %>

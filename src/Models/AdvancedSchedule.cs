@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace obviLor.Models
+{
+    [DataContract]
+    public class AdvancedSchedule
+    {
+        [DataMember]
+        public string cron { get; set; }
+    }
+}

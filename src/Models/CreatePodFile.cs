@@ -1,0 +1,9 @@
+namespace obviLor.Models
+{
+    public class CreatePodFile
+    {
+        public string Path { get; set; }
+        public string Name { get; set; }
+        public bool IsDirectory { get; set; }
+    }
+}

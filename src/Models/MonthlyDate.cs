@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace obviLor.Models
+{
+    [DataContract]
+    public class MonthlyDate
+    {
+        [DataMember]
+        public int date { get; set; }
+    }
+}
