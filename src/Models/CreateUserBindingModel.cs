@@ -1,0 +1,6 @@
+namespace obviLor.Models
+{
+    public class CreateUserBindingModel : UserBindingModel
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace obviLor.Models
+{
+    public class ForgotPasswordBindingModel
+    {
+        public string Email { get; set; }
+    }
+}
