@@ -46,10 +46,12 @@ http {
         listen 127.0.0.1:$https_port ssl;
         ssl_certificate $run/cert.pem;
         ssl_certificate_key $run/key.pem;
+        root $app;
         location / {
             fastcgi_pass 127.0.0.1:$fcgi_port;
             include /etc/nginx/fastcgi_params;
             fastcgi_param PATH_INFO "";
+            fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
             fastcgi_read_timeout 300;
         }
     }
