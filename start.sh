@@ -17,7 +17,7 @@ pids=()
 stop() { kill "${pids[@]}" 2>/dev/null || true; wait 2>/dev/null || true; }
 trap stop EXIT INT TERM
 
-dotnet "$top/stubs/SqlServer/bin/SqlServer.dll" --port $sql_port --db "$app/App_Data/obviLor.db" \
+dotnet "$top/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll" --port $sql_port --db "$app/App_Data/obviLor.db" \
     --schema "$top/src/App_Data/Schema.sql" > "$run/sqlserver.log" 2>&1 &
 pids+=($!)
 python3 -W ignore -u -m smtpd -n -c DebuggingServer 127.0.0.1:$smtp_port > "$run/smtp.log" 2>&1 &

@@ -163,8 +163,8 @@ namespace obviLor.Controllers.Managers
             {
                 id = model.Id;
             }
-            // On update, the child-group rows for this parent are deleted and then re-inserted
-            // from model.ChildGroups, so the stored list ends up matching the model.
+            // On update, the child-group and child-user rows for this parent are deleted and then
+            // re-inserted from the model, so the stored lists end up matching the model.
             if (model.Id != null && model.Id.Length > 0 && !createADGroup) // update group
             {
                 id = model.Id;
@@ -179,6 +179,10 @@ namespace obviLor.Controllers.Managers
                 // Delete group memberships for this group before recreating them
                 cmd.CommandText += String.Format("DELETE FROM {0} WHERE {1} = {2}; ",
                     GROUP_MEM_TABLE,
+                    PARENT_ID,
+                    PARAM_PARENT_ID);
+                cmd.CommandText += String.Format("DELETE FROM {0} WHERE {1} = {2}; ",
+                    USER_MEM_TABLE,
                     PARENT_ID,
                     PARAM_PARENT_ID);
                 cmd.Parameters.Add(PARAM_PARENT_ID, SqlDbType.NVarChar);
@@ -253,7 +257,7 @@ namespace obviLor.Controllers.Managers
             cmd.Parameters.Add(PARAM_NAME, SqlDbType.NVarChar);
             cmd.Parameters[PARAM_NAME].Value = model.Name;
             cmd.Parameters.Add(PARAM_DESCRIPTION, SqlDbType.NVarChar);
-            cmd.Parameters[PARAM_DESCRIPTION].Value = model.Description;
+            cmd.Parameters[PARAM_DESCRIPTION].Value = (object)model.Description ?? DBNull.Value;
         }
 
         /// <summary>

@@ -324,6 +324,8 @@ namespace obviLor.Controllers.Managers
                 // row.
                 template.Modified = DateTime.Now;
                 cmd.Parameters[PARAM_MODIFIED].Value = template.Modified;
+                cmd.Parameters.Add(PARAM_TEMPLATE_ID, SqlDbType.Int);
+                cmd.Parameters[PARAM_TEMPLATE_ID].Value = template.Id;
                 cmd.ExecuteNonQuery();
                 conn.Close();
             }
@@ -1085,8 +1087,8 @@ namespace obviLor.Controllers.Managers
                     cmd.Parameters[PARAM_VARIABLE_VALUE].Value = variableValue ?? "";
                     cmd.Parameters[PARAM_VARIABLE_TEMPLATE_PARENT].Value = templateId;
                     cmd.Parameters[PARAM_VARIABLE_REQUIRED].Value = variableRequired;
-                    // The description can be null, and it is bound without conversion to DBNull.
-                    cmd.Parameters[PARAM_VARIABLE_DESCRIPTION].Value = variableDescription;
+                    // A null description is stored as NULL.
+                    cmd.Parameters[PARAM_VARIABLE_DESCRIPTION].Value = (object)variableDescription ?? DBNull.Value;
                     cmd.ExecuteNonQuery();
                 }
                 conn.Close();
