@@ -1,8 +1,10 @@
 using obviLor.Exceptions;
 using obviLor.Filters;
 using obviLor.Models;
+using obviLor.Controllers.Managers;
 using Microsoft.AspNet.Identity;
 using System;
+using System.DirectoryServices.AccountManagement;
 using System.Net;
 using System.Net.Http;
 using System.Security.Claims;
@@ -21,6 +23,43 @@ namespace obviLor.Controllers
         private Microsoft.Owin.Security.IAuthenticationManager Authentication
         {
             get { return Request.GetOwinContext().Authentication; }
+        }
+
+        /// <summary>
+        /// Signs a user in with the authentication cookie. The password is checked locally, or against the
+        /// directory in directory mode; unknown users, wrong passwords and deactivated accounts are refused.
+        /// </summary>
+        [AllowAnonymous]
+        [Route("login")]
+        [HttpPost]
+        public async Task<IHttpActionResult> Login(LoginBindingModel model)
+        {
+            if (model == null || string.IsNullOrEmpty(model.Username) || string.IsNullOrEmpty(model.Password))
+                return BadRequest("A user name and a password are required.");
+
+            var user = await AppUserManager.FindByNameAsync(model.Username);
+            bool passwordOk = false;
+            if (user != null)
+            {
+                if (ConfigManager.Instance.UseAD)
+                {
+                    using (var context = new PrincipalContext(ContextType.Domain, ConfigManager.Instance.ADDomain, ConfigManager.Instance.ADContainer))
+                        passwordOk = context.ValidateCredentials(model.Username, model.Password);
+                }
+                else
+                {
+                    passwordOk = await AppUserManager.CheckPasswordAsync(user, model.Password);
+                }
+            }
+
+            if (!passwordOk)
+                return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Unauthorized, "The user name or password is incorrect."));
+            if (!user.Activated)
+                return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Forbidden, "This account is deactivated."));
+
+            var identity = await AppUserManager.CreateIdentityAsync(user, Startup.AuthenticationType);
+            Authentication.SignIn(identity);
+            return Ok();
         }
 
         [Route("logout")]
