@@ -53,7 +53,8 @@ namespace obviLor.Tests
             var error = stack.Admin.Get($"api/checkReport/{guid}", HttpStatusCode.InternalServerError);
             Assert.False(string.IsNullOrEmpty((string)error["message"] ?? (string)error["Message"]));
             stack.Admin.Get($"api/checkReport/{Guid.NewGuid()}", HttpStatusCode.NotFound);
-            Assert.Equal(-1, (int)stack.Admin.Post("api/runReport", new { TemplateId = 999999, OutputFormat = "pdf" })["TemplateId"]);
+            var none = (string)stack.Admin.Post("api/runReport", new { TemplateId = 999999, OutputFormat = "pdf" })["Guid"];
+            stack.Admin.Get($"api/checkReport/{none}", HttpStatusCode.NotFound);
         }
 
         [Fact]
@@ -106,7 +107,8 @@ namespace obviLor.Tests
                 stack.Admin.Delete($"api/deleteReportSchedule/{(int)sr["Id"]}");
             }
             var before = stack.Admin.Get("api/getReportSchedules").Count();
-            Schedule(id, new { name = "bad", time = "07:00", ModeValue = "advanced", advanced = new { cron = "not a cron" } }, HttpStatusCode.InternalServerError);
+            // a schedule that never fires is refused by the scheduler, and the stored row goes again
+            Schedule(id, new { name = "never", time = "07:00", ModeValue = "advanced", advanced = new { cron = "0 0 0 1 1 ? 2000" } }, HttpStatusCode.InternalServerError);
             Assert.Equal(before, stack.Admin.Get("api/getReportSchedules").Count());
         }
 

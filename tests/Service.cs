@@ -22,6 +22,7 @@ namespace obviLor.Tests
         public readonly string RunDir;
         public readonly int HttpsPort, HttpPort;
         private readonly Process stack;
+        private readonly string dir;
 
         public Service() : this(null, 18443) { }
 
@@ -29,7 +30,7 @@ namespace obviLor.Tests
         {
             HttpsPort = basePort;
             HttpPort = basePort + 1;
-            var dir = Directory.CreateTempSubdirectory("obvilor-").FullName;
+            dir = Directory.CreateTempSubdirectory("obvilor-").FullName;
             RunDir = Path.Combine(dir, "run");
             Root = appRoot;
             if (Root == null)
@@ -76,6 +77,7 @@ namespace obviLor.Tests
         {
             stack.Kill(true);
             stack.WaitForExit();
+            Directory.Delete(dir, true);
         }
 
         private static string FindTop()

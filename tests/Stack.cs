@@ -23,8 +23,8 @@ namespace obviLor.Tests
             Admin.Login(AdminName, AdminPassword);
             Admin.Post("api/admin/updateConfigProps", new
             {
-                ReportsDir = @"~\App_Data",
-                UploadsDir = @"~\App_Data",
+                ReportsDir = "~/App_Data",
+                UploadsDir = "~/App_Data",
                 UseAD = false,
                 Email = new { Host = "127.0.0.1", Port = Service.HttpsPort + 3, FromAddress = "reports@example.com" },
             });

@@ -72,9 +72,10 @@ namespace obviLor.Tests
             owner.Post("api/updateTemplate", t);
             Assert.Equal("renamed.docx", (string)owner.Get($"api/getTemplate/{id}")["Name"]);
 
-            stack.Admin.Delete($"api/deleteTemplateDirectory/{dir}", HttpStatusCode.InternalServerError);
+            owner.Delete($"api/deleteTemplateDirectory/{dir}", HttpStatusCode.InternalServerError);
+            other.Delete($"api/deleteTemplate/{id}", HttpStatusCode.Forbidden);
             owner.Delete($"api/deleteTemplate/{id}");
-            stack.Admin.Delete($"api/deleteTemplateDirectory/{dir}");
+            owner.Delete($"api/deleteTemplateDirectory/{dir}");
             Assert.DoesNotContain(stack.Admin.Get("api/getTemplates?path="), x => (int)x["Id"] == dir);
         }
     }

@@ -18,6 +18,7 @@ using WindwardReportsDrivers.net.windward.datasource;
 using net.windward.api.util;
 using System.Text;
 using System.Net.Mail;
+using System.Web;
 using System.Web.Hosting;
 using DateTime=System.DateTime;
 using Report = net.windward.api.csharp.Report;
@@ -173,7 +174,10 @@ namespace obviLor.BusinessLogic
 		}
 		private static string GetReportsDir()
 		{
-			var dir = HostingEnvironment.MapPath(ConfigManager.Instance.ReportsDir);
+			var reportsDir = ConfigManager.Instance.ReportsDir;
+			// Mono's HostingEnvironment.MapPath answers only on a request's thread, and reports are also made in
+			// Task.Run and on the scheduler's threads: there the application root is used as ASP.NET does.
+			var dir = HostingEnvironment.MapPath(reportsDir) ?? Path.Combine(HttpRuntime.AppDomainAppPath, reportsDir.TrimStart('~', '\\', '/'));
 			if (!Directory.Exists(dir)) {
 				Directory.CreateDirectory(dir);
 			}

@@ -21,8 +21,9 @@ namespace obviLor.Controllers.Managers
         /// Defaults apply only when a key is missing from the cache. A stored empty string is not
         /// missing, so a saved null directory reads back as "" rather than the default.
         /// </summary>
-        private const string DEFAULT_REPORTS_DIR = @"~\App_Data";
-        private const string DEFAULT_UPLOADS_DIR = @"~\App_Data";
+        // "~/" rather than "~\": Mono's MapPath takes only the former as the application's root.
+        private const string DEFAULT_REPORTS_DIR = "~/App_Data";
+        private const string DEFAULT_UPLOADS_DIR = "~/App_Data";
         /// <summary>
         /// Read through Boolean.Parse in UseAD.
         /// </summary>
