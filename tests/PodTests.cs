@@ -82,14 +82,24 @@ namespace obviLor.Tests
         public void RenameMovesTheEntry()
         {
             var folder = stack.Unique("mv");
-            Files.Create(stack.Admin, "pod", "", folder, true);
+            var dir = Files.Create(stack.Admin, "pod", "", folder, true);
             var pod = Files.Create(stack.Admin, "pod", "", stack.Unique("m") + ".rdlx");
+            var id = (int)pod["Id"];
+            var content = Files.Pod(Guid.NewGuid().ToString());
+            stack.Admin.Upload($"api/uploadPodFile/{id}", "m.rdlx", content);
             pod["Path"] = folder + "/";
             pod["Name"] = "moved.rdlx";
             stack.Admin.Post("api/updatePodFile", pod);
-            var read = stack.Admin.Get($"api/getPodFile/{(int)pod["Id"]}");
+            var read = stack.Admin.Get($"api/getPodFile/{id}");
             Assert.Equal("moved.rdlx", (string)read["Name"]);
             Assert.Equal(folder + "/", (string)read["Path"]);
+            Assert.Equal(content, stack.Admin.Http.GetStringAsync($"api/downloadPodFile/{id}").Result);
+
+            // a renamed folder takes its entries and their uploads along
+            dir["Name"] = folder + "b";
+            stack.Admin.Post("api/updatePodFile", dir);
+            Assert.Equal(id, (int)stack.Admin.Get($"api/getPodFiles?path={folder}b/").Single()["Id"]);
+            Assert.Equal(content, stack.Admin.Http.GetStringAsync($"api/downloadPodFile/{id}").Result);
         }
 
         [Fact]

@@ -71,6 +71,7 @@ namespace obviLor.Tests
             t["Name"] = "renamed.docx";
             owner.Post("api/updateTemplate", t);
             Assert.Equal("renamed.docx", (string)owner.Get($"api/getTemplate/{id}")["Name"]);
+            Assert.Equal(content, owner.Http.GetStringAsync($"api/downloadTemplate/{id}").Result);
 
             owner.Delete($"api/deleteTemplateDirectory/{dir}", HttpStatusCode.InternalServerError);
             other.Delete($"api/deleteTemplate/{id}", HttpStatusCode.Forbidden);

@@ -101,6 +101,21 @@ namespace obviLor.Controllers
             return zippedStreamContent;
         }
 
+        /// <summary>
+        /// Moves what is stored under a renamed or moved entry, a file's upload or a folder's
+        /// directory, creating the target directory as an upload does. Nothing stored, nothing moved.
+        /// </summary>
+        protected static void MoveStored(string from, string to, bool isDirectory)
+        {
+            if (isDirectory ? !Directory.Exists(from) : !File.Exists(from))
+                return;
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            if (isDirectory)
+                Directory.Move(from, to);
+            else
+                File.Move(from, to);
+        }
+
         protected IHttpActionResult GetErrorResult(IdentityResult result)
         {
             // A null result becomes 500. Success returns null, which callers take as no error.

@@ -225,7 +225,14 @@ namespace obviLor.Controllers
                 return BadRequest(ModelState);
             }
 
+            var stored = PodMgr.Instance.getPodFile(podFile.Id, false, false);
             var result = PodMgr.Instance.updatePodFile(podFile);
+            if (stored != null && (stored.Path != podFile.Path || stored.Name != podFile.Name))
+            {
+                if (stored.IsDirectory)
+                    PodMgr.Instance.movePodFolderEntries(stored.Path + stored.Name + "/", podFile.Path + podFile.Name + "/");
+                MoveStored(Path.Combine(PodUploadPath, stored.Path, stored.Name), Path.Combine(PodUploadPath, podFile.Path, podFile.Name), stored.IsDirectory);
+            }
             return Ok(result);
         }
 

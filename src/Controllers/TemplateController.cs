@@ -218,7 +218,14 @@ namespace obviLor.Controllers
                 return BadRequest(ModelState);
             }
 
+            var stored = TemplateMgr.Instance.getTemplate(template.Id, false, false);
             var result = TemplateMgr.Instance.updateTemplate(template);
+            if (stored != null && (stored.Path != template.Path || stored.Name != template.Name))
+            {
+                if (stored.IsDirectory)
+                    TemplateMgr.Instance.moveTemplateFolderEntries(stored.Path + stored.Name + "/", template.Path + template.Name + "/");
+                MoveStored(Path.Combine(TemplateUploadPath, stored.Path, stored.Name), Path.Combine(TemplateUploadPath, template.Path, template.Name), stored.IsDirectory);
+            }
             return Ok(result);
         }
 

@@ -365,6 +365,25 @@ namespace obviLor.Controllers.Managers
         }
 
         /// <summary>
+        /// Gives the entries under a renamed or moved folder their new path: every row whose path
+        /// begins with the folder's old path and name, such as "box/" or "box/inner/", takes the
+        /// new prefix in its place.
+        /// </summary>
+        public void movePodFolderEntries(string oldPrefix, string newPrefix)
+        {
+            using (SqlConnection conn = new SqlConnection(connStr()))
+            {
+                conn.Open();
+                SqlCommand cmd = conn.CreateCommand();
+                cmd.CommandText = $"UPDATE {PODS_TABLE} SET {PATH}=CONCAT(@NewPrefix, SUBSTRING({PATH}, LEN(@OldPrefix) + 1, LEN({PATH}))) WHERE SUBSTRING({PATH}, 1, LEN(@OldPrefix))=@OldPrefix;";
+                SetParam(cmd, "@NewPrefix", System.Data.SqlDbType.NVarChar, newPrefix);
+                SetParam(cmd, "@OldPrefix", System.Data.SqlDbType.NVarChar, oldPrefix);
+                cmd.ExecuteNonQuery();
+                conn.Close();
+            }
+        }
+
+        /// <summary>
         /// Stamps the row with the current time and the current user as modifier.
         /// </summary>
         public async Task MarkAsModified(int id)

@@ -332,6 +332,24 @@ namespace obviLor.Controllers.Managers
             return template;
         }
 
+        /// <summary>
+        /// Gives the entries under a renamed or moved folder their new path: every row whose path
+        /// begins with the folder's old path and name takes the new prefix in its place.
+        /// </summary>
+        public void moveTemplateFolderEntries(string oldPrefix, string newPrefix)
+        {
+            using (SqlConnection conn = new SqlConnection(connStr()))
+            {
+                conn.Open();
+                SqlCommand cmd = conn.CreateCommand();
+                cmd.CommandText = $"UPDATE {TEMPLATES_TABLE} SET {PATH}=CONCAT(@NewPrefix, SUBSTRING({PATH}, LEN(@OldPrefix) + 1, LEN({PATH}))) WHERE SUBSTRING({PATH}, 1, LEN(@OldPrefix))=@OldPrefix;";
+                SetParam(cmd, "@NewPrefix", SqlDbType.NVarChar, newPrefix);
+                SetParam(cmd, "@OldPrefix", SqlDbType.NVarChar, oldPrefix);
+                cmd.ExecuteNonQuery();
+                conn.Close();
+            }
+        }
+
         ///<summary>
         ///Updates MODIFIED & MODIFIED_BY database fields for the template with the given ID
         ///</summary>
