@@ -25,7 +25,6 @@ namespace obviLor.Tests
         [Fact]
         public void SignInChecksThePasswordAndSignOutEndsTheSession()
         {
-            var (_, _) = stack.NewUser("Normal");
             var client = stack.Service.NewClient();
             client.Get("api/account", HttpStatusCode.Unauthorized);
             client.Post("api/account/login", new { Username = "nobody@example.com", Password = "x" }, HttpStatusCode.Unauthorized);

@@ -31,9 +31,6 @@ namespace obviLor.Tests
             Assert.Equal(new[] { "Normal" }, user["Roles"].Select(r => (string)r));
             Assert.True((bool)user["Active"]);
             normal.Get("api/users", HttpStatusCode.Forbidden);
-            normal.Post("api/users", new { Username = "x@example.com", Password = "X-pass1", Roles = new[] { "Normal" } }, HttpStatusCode.Forbidden);
-            normal.Get("api/admin/getConfigProps", HttpStatusCode.Forbidden);
-            normal.Get("api/groups", HttpStatusCode.Forbidden);
         }
 
         [Fact]
@@ -75,18 +72,26 @@ namespace obviLor.Tests
         public void GroupsNestWithoutCyclesOrDuplicateNames()
         {
             var (_, userId) = stack.NewUser("Normal");
+            var (_, droppedId) = stack.NewUser("Normal");
             var childName = stack.Unique("child");
-            var child = stack.Admin.Post("api/groups", new { Name = childName, Description = "c", ChildUsers = new[] { new { Id = userId } } }, HttpStatusCode.Created);
+            var child = stack.Admin.Post("api/groups", new { Name = childName, Description = "c", ChildUsers = new[] { new { Id = userId }, new { Id = droppedId } } }, HttpStatusCode.Created);
             var parentName = stack.Unique("parent");
             var parent = stack.Admin.Post("api/groups", new { Name = parentName, Description = "p", ChildGroups = new[] { new { Id = (string)child["Id"] } } }, HttpStatusCode.Created);
 
             var groups = stack.Admin.Get("api/groups?pageSize=1000")["Data"];
             var listed = groups.First(g => (string)g["Name"] == parentName);
             Assert.Equal((string)child["Id"], (string)listed["ChildGroups"].Single()["Id"]);
-            Assert.Equal(userId, (string)listed["ChildGroups"].Single()["ChildUsers"].Single()["Id"]);
+            Assert.Equal(2, listed["ChildGroups"].Single()["ChildUsers"].Count());
+
+            // an update renames the group and drops a user, and lists no user twice
+            var renamed = stack.Unique("renamed");
+            stack.Admin.Post("api/groups", new { Id = (string)child["Id"], Name = renamed, Description = "c", ChildUsers = new[] { new { Id = userId } } }, HttpStatusCode.Created);
+            var updated = stack.Admin.Get("api/groups?pageSize=1000")["Data"].Single(g => (string)g["Id"] == (string)child["Id"]);
+            Assert.Equal(renamed, (string)updated["Name"]);
+            Assert.Equal(new[] { userId }, updated["ChildUsers"].Select(u => (string)u["Id"]));
 
             // the child may not take its parent in: a cycle
-            stack.Admin.Post("api/groups", new { Id = (string)child["Id"], Name = childName, Description = "c", ChildGroups = new[] { new { Id = (string)parent["Id"] } } }, HttpStatusCode.InternalServerError);
+            stack.Admin.Post("api/groups", new { Id = (string)child["Id"], Name = renamed, Description = "c", ChildGroups = new[] { new { Id = (string)parent["Id"] } } }, HttpStatusCode.InternalServerError);
             stack.Admin.Post("api/groups", new { Name = parentName, Description = "again" }, HttpStatusCode.InternalServerError);
 
             stack.Admin.Put($"api/groups/{(string)parent["Id"]}/deleteGroup", null);

@@ -44,7 +44,9 @@ namespace obviLor.Controllers
                 if (ConfigManager.Instance.UseAD)
                 {
                     using (var context = new PrincipalContext(ContextType.Domain, ConfigManager.Instance.ADDomain, ConfigManager.Instance.ADContainer))
+                    {
                         passwordOk = context.ValidateCredentials(model.Username, model.Password);
+                    }
                 }
                 else
                 {
@@ -53,9 +55,9 @@ namespace obviLor.Controllers
             }
 
             if (!passwordOk)
-                return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Unauthorized, "The user name or password is incorrect."));
+                throw new BetterHttpResponseException(Request.CreateErrorResponse(HttpStatusCode.Unauthorized, "The user name or password is incorrect."));
             if (!user.Activated)
-                return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.Forbidden, "This account is deactivated."));
+                throw new BetterHttpResponseException(Request.CreateErrorResponse(HttpStatusCode.Forbidden, "This account is deactivated."));
 
             var identity = await AppUserManager.CreateIdentityAsync(user, Startup.AuthenticationType);
             Authentication.SignIn(identity);
