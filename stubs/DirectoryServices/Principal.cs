@@ -21,7 +21,7 @@ namespace System.DirectoryServices.AccountManagement
             get { return entry ?? throw new ObjectDisposedException(GetType().Name); }
         }
 
-        public PrincipalContext Context { get; }
+        internal PrincipalContext Context { get; }
 
         public SecurityIdentifier Sid
         {
@@ -30,14 +30,12 @@ namespace System.DirectoryServices.AccountManagement
 
         public string SamAccountName { get { return Entry.SamAccountName; } set { Entry.SamAccountName = value; } }
         public string Name { get { return Entry.Name; } set { Entry.Name = value; } }
-        public string Description { get { return Entry.Description; } set { Entry.Description = value; } }
-        public string UserPrincipalName { get { return Entry.UserPrincipalName; } set { Entry.UserPrincipalName = value; } }
-        public string DistinguishedName { get { return Entry.DistinguishedName; } }
+        public string Description { get { return Entry.Description; } }
 
-        /// <summary>The user or group with that identity within the context's container, or null.</summary>
-        public static Principal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
+        /// <summary>The user or group with that SID within the context's container, or null.</summary>
+        internal static Principal FindBySid(PrincipalContext context, string sid)
         {
-            return Wrap(context, context.Find(identityType, identityValue));
+            return Wrap(context, context.Find(sid));
         }
 
         internal static Principal Wrap(PrincipalContext context, DirectoryObject o)
@@ -62,13 +60,14 @@ namespace System.DirectoryServices.AccountManagement
 
         internal UserPrincipal(PrincipalContext context, DirectoryObject entry) : base(context, entry) { }
 
-        public string EmailAddress { get { return Entry.EmailAddress; } set { Entry.EmailAddress = value; } }
-        public string GivenName { get { return Entry.GivenName; } set { Entry.GivenName = value; } }
-        public string Surname { get { return Entry.Surname; } set { Entry.Surname = value; } }
+        public string EmailAddress { get { return Entry.EmailAddress; } }
+        public string GivenName { get { return Entry.GivenName; } }
+        public string Surname { get { return Entry.Surname; } }
 
-        public static new UserPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
+        /// <summary>Users are found by SID, the one identity type the back end uses.</summary>
+        public static UserPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
         {
-            return Principal.FindByIdentity(context, identityType, identityValue) as UserPrincipal;
+            return FindBySid(context, identityValue) as UserPrincipal;
         }
     }
 
@@ -79,14 +78,10 @@ namespace System.DirectoryServices.AccountManagement
 
         internal GroupPrincipal(PrincipalContext context, DirectoryObject entry) : base(context, entry) { }
 
-        public static new GroupPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
+        /// <summary>Groups are found by SID, the one identity type the back end uses.</summary>
+        public static GroupPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
         {
-            return Principal.FindByIdentity(context, identityType, identityValue) as GroupPrincipal;
-        }
-
-        public PrincipalSearchResult<Principal> GetMembers()
-        {
-            return GetMembers(false);
+            return FindBySid(context, identityValue) as GroupPrincipal;
         }
 
         /// <summary>
@@ -149,30 +144,29 @@ namespace System.DirectoryServices.AccountManagement
 
     /// <summary>
     /// Query by example: finds the principals of the filter's kind (user or group), within the
-    /// filter's context and container, whose every property set on the filter matches; '*' in a
-    /// value stands for any text, and case is ignored.
+    /// filter's context and container, whose sAMAccountName and name, where set on the filter,
+    /// match; '*' in a value stands for any text, and case is ignored.
     /// </summary>
     public class PrincipalSearcher : IDisposable
     {
+        private Principal queryFilter;
+
         public PrincipalSearcher(Principal queryFilter)
         {
-            QueryFilter = queryFilter;
+            this.queryFilter = queryFilter;
         }
-
-        public Principal QueryFilter { get; set; }
 
         public PrincipalSearchResult<Principal> FindAll()
         {
-            if (QueryFilter == null)
+            if (queryFilter == null)
             {
                 throw new InvalidOperationException("No query filter is set.");
             }
-            DirectoryObject f = QueryFilter.Entry;
-            var fields = new Func<DirectoryObject, string>[] { o => o.SamAccountName, o => o.Name, o => o.Description,
-                o => o.UserPrincipalName, o => o.EmailAddress, o => o.GivenName, o => o.Surname };
-            var found = QueryFilter.Context.InScope
+            DirectoryObject f = queryFilter.Entry;
+            var fields = new Func<DirectoryObject, string>[] { o => o.SamAccountName, o => o.Name };
+            var found = queryFilter.Context.InScope
                 .Where(o => o.IsGroup == f.IsGroup && fields.All(field => field(f) == null || Like(field(o), field(f))))
-                .Select(o => Principal.Wrap(QueryFilter.Context, o)).ToList();
+                .Select(o => Principal.Wrap(queryFilter.Context, o)).ToList();
             return new PrincipalSearchResult<Principal>(found);
         }
 
@@ -185,7 +179,7 @@ namespace System.DirectoryServices.AccountManagement
 
         public void Dispose()
         {
-            QueryFilter = null;
+            queryFilter = null;
         }
     }
 }

@@ -9,26 +9,15 @@ namespace System.DirectoryServices.AccountManagement
 {
     public enum ContextType
     {
-        Machine = 0,
-        Domain = 1,
-        ApplicationDirectory = 2
+        Domain = 1
     }
 
     public enum IdentityType
     {
-        SamAccountName = 0,
-        Name = 1,
-        UserPrincipalName = 2,
-        DistinguishedName = 3,
         Sid = 4
     }
 
-    public abstract class PrincipalException : SystemException
-    {
-        protected PrincipalException(string message) : base(message) { }
-    }
-
-    public class PrincipalServerDownException : PrincipalException
+    public class PrincipalServerDownException : SystemException
     {
         public PrincipalServerDownException(string message) : base(message) { }
     }
@@ -39,8 +28,7 @@ namespace System.DirectoryServices.AccountManagement
     internal sealed class DirectoryObject
     {
         public bool IsGroup;
-        public string Sid, SamAccountName, Name, DistinguishedName, UserPrincipalName,
-            EmailAddress, GivenName, Surname, Description, Password;
+        public string Sid, SamAccountName, Name, DistinguishedName, EmailAddress, GivenName, Surname, Description, Password;
         public List<string> MemberSids = new List<string>();
     }
 
@@ -52,33 +40,26 @@ namespace System.DirectoryServices.AccountManagement
     public class PrincipalContext : IDisposable
     {
         /// <summary>Folder holding one "&lt;domain&gt;.xml" per domain; when unset, the domain name is the file's path.</summary>
-        public const string DataDirVariable = "DIRECTORY_STANDIN_DIR";
+        private const string DataDirVariable = "DIRECTORY_STANDIN_DIR";
 
         private List<DirectoryObject> objects;
-
-        public ContextType ContextType { get; }
-        public string Name { get; }
-        public string Container { get; }
+        private readonly string container;
 
         public PrincipalContext(ContextType contextType, string name, string container)
         {
-            ContextType = contextType;
-            Name = name;
-            Container = container;
+            this.container = container;
             string dir = Environment.GetEnvironmentVariable(DataDirVariable);
             string path = String.IsNullOrEmpty(dir) || String.IsNullOrEmpty(name) ? name : Path.Combine(dir, name + ".xml");
             if (String.IsNullOrEmpty(path) || !File.Exists(path))
             {
                 throw new PrincipalServerDownException("The server could not be contacted: no directory data for '" + name + "'.");
             }
-            string domain = Path.GetFileName(path);
-            domain = domain.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) ? domain.Substring(0, domain.Length - 4) : domain;
             objects = XDocument.Load(path).Root.Elements()
                 .Where(e => e.Name.LocalName == "user" || e.Name.LocalName == "group")
-                .Select(e => Read(e, domain)).ToList();
+                .Select(Read).ToList();
         }
 
-        private static DirectoryObject Read(XElement e, string domain)
+        private static DirectoryObject Read(XElement e)
         {
             string Attr(string n) => (string)e.Attribute(n);
             var o = new DirectoryObject
@@ -95,7 +76,6 @@ namespace System.DirectoryServices.AccountManagement
                 Password = Attr("password"),
                 MemberSids = e.Elements("member").Select(m => (string)m.Attribute("sid")).ToList()
             };
-            o.UserPrincipalName = Attr("userPrincipalName") ?? (o.IsGroup ? null : o.SamAccountName + "@" + domain);
             return o;
         }
 
@@ -108,9 +88,9 @@ namespace System.DirectoryServices.AccountManagement
         {
             get
             {
-                return String.IsNullOrEmpty(Container) ? All : All.Where(o => o.DistinguishedName != null
-                    && (o.DistinguishedName.Equals(Container, StringComparison.OrdinalIgnoreCase)
-                        || o.DistinguishedName.EndsWith("," + Container, StringComparison.OrdinalIgnoreCase)));
+                return String.IsNullOrEmpty(container) ? All : All.Where(o => o.DistinguishedName != null
+                    && (o.DistinguishedName.Equals(container, StringComparison.OrdinalIgnoreCase)
+                        || o.DistinguishedName.EndsWith("," + container, StringComparison.OrdinalIgnoreCase)));
             }
         }
 
@@ -120,26 +100,15 @@ namespace System.DirectoryServices.AccountManagement
             return All.FirstOrDefault(o => String.Equals(o.Sid, sid, StringComparison.OrdinalIgnoreCase));
         }
 
-        internal DirectoryObject Find(IdentityType type, string value, bool inScope = true)
+        /// <summary>The object with that SID within the container, or null.</summary>
+        internal DirectoryObject Find(string sid)
         {
-            Func<DirectoryObject, string> field;
-            switch (type)
-            {
-                case IdentityType.SamAccountName:
-                    value = value?.Substring(value.IndexOf('\\') + 1);
-                    field = o => o.SamAccountName; break;
-                case IdentityType.Name: field = o => o.Name; break;
-                case IdentityType.UserPrincipalName: field = o => o.UserPrincipalName; break;
-                case IdentityType.DistinguishedName: field = o => o.DistinguishedName; break;
-                case IdentityType.Sid: field = o => o.Sid; break;
-                default: throw new ArgumentException("Unknown identity type.", nameof(type));
-            }
-            return (inScope ? InScope : All).FirstOrDefault(o => value != null && String.Equals(field(o), value, StringComparison.OrdinalIgnoreCase));
+            return InScope.FirstOrDefault(o => sid != null && String.Equals(o.Sid, sid, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
-        /// True when a user with that name (sAMAccountName, DOMAIN\name or its user principal
-        /// name) has exactly that password. The container does not limit who may sign in.
+        /// True when a user with that sAMAccountName has exactly that password. The container does
+        /// not limit who may sign in.
         /// </summary>
         public bool ValidateCredentials(string userName, string password)
         {
@@ -147,9 +116,8 @@ namespace System.DirectoryServices.AccountManagement
             {
                 return false;
             }
-            DirectoryObject user = userName.Contains("@") ? Find(IdentityType.UserPrincipalName, userName, false)
-                : Find(IdentityType.SamAccountName, userName, false);
-            return user != null && !user.IsGroup && user.Password == password;
+            DirectoryObject user = All.FirstOrDefault(o => !o.IsGroup && String.Equals(o.SamAccountName, userName, StringComparison.OrdinalIgnoreCase));
+            return user != null && user.Password == password;
         }
 
         public void Dispose()

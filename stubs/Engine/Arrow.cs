@@ -165,7 +165,6 @@ namespace WindwardArrow.net.windward.arrow.tools
     /// <summary>The variable types; their numbers are what the project stores (1 currency ... 6 text).</summary>
     public enum TemplateVarType
     {
-        Unknown = 0,
         Currency = 1,
         Date = 2,
         Integer = 3,

@@ -26,20 +26,15 @@ namespace WindwardInterfaces.net.windward.datasource
     /// <summary>A dataset of a POD: here a doclet that uses the data source.</summary>
     public class DatasetBase
     {
-        internal DatasetBase(string name, string guid)
+        internal DatasetBase()
         {
-            Name = name;
-            Guid = guid;
         }
-
-        public string Name { get; }
-        public string Guid { get; }
     }
 
     /// <summary>The datasets attached to a data source.</summary>
     public class DataSourceDatasets
     {
-        public DatasetBase[] Datasets { get; private set; } = new DatasetBase[0];
+        private DatasetBase[] Datasets { get; set; } = new DatasetBase[0];
 
         public void setDatasets(DatasetBase[] datasets)
         {
@@ -56,7 +51,7 @@ namespace net.windward.datasource
         public static DatasetBase[] ReadPod(Stream pod, string dataSourceName)
         {
             return EngineFile.Load(pod).Doclets.Where(d => d.Datasources.Contains(dataSourceName))
-                .Select(d => new DatasetBase(d.Name, d.UdtGuid)).ToArray();
+                .Select(d => new DatasetBase()).ToArray();
         }
     }
 

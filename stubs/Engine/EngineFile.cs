@@ -66,27 +66,14 @@ namespace WindwardArrow.net.windward.arrow.schedule
         internal static Dictionary<string, string> Describe(DataSourceProfile profile)
         {
             var info = profile.DataSourceInfo;
-            var map = new Dictionary<string, string> { { "name", profile.Name }, { "full-type", info.GetType().Name } };
+            var map = new Dictionary<string, string> { { "full-type", info.GetType().Name } };
             switch (info)
             {
-                case AdoDataSourceInfo ado:
-                    map["connectionString"] = ado.ConnectionString;
-                    map["factoryClass"] = ado.FactoryClass;
-                    break;
                 case JsonDataSourceInfo json:
                     map["connectionString"] = json.Url;
-                    map["url"] = json.Url;
                     break;
                 case XmlDataSourceInfo xml:
                     map["url"] = xml.Url;
-                    map["schemaUrl"] = xml.SchemaUrl;
-                    break;
-                case ODataSourceInfo odata:
-                    map["connectionString"] = odata.ConnectionString;
-                    map["url"] = odata.Url;
-                    break;
-                case SFDataSourceInfo sf:
-                    map["username"] = sf.username;
                     break;
             }
             return map;

@@ -19,12 +19,9 @@ namespace net.windward.tags
     /// <summary>A tag found in a template: here each ${name} placeholder of the body.</summary>
     public class BaseTag
     {
-        internal BaseTag(string text)
+        internal BaseTag()
         {
-            Text = text;
         }
-
-        public string Text { get; }
     }
 }
 
@@ -156,7 +153,7 @@ namespace net.windward.api.csharp
         internal TemplateMetrics(EngineFile file)
         {
             AutoTagData = file.DataSources.Count > 0 || file.Variables.Count > 0 ? file.Xml : null;
-            Tags = new List<BaseTag[]> { TextRenderer.Placeholder.Matches(file.Body).Cast<Match>().Select(m => new BaseTag(m.Value)).ToArray() };
+            Tags = new List<BaseTag[]> { TextRenderer.Placeholder.Matches(file.Body).Cast<Match>().Select(m => new BaseTag()).ToArray() };
             TemplateDatasources = file.DataSources.Select(EngineFile.Describe).ToList();
             PodGuids = file.PodGuids;
         }

@@ -47,10 +47,7 @@ namespace net.windward.util
     {
         public LicenseException(int code, string message) : base(message)
         {
-            Code = code;
         }
-
-        public int Code { get; }
     }
 }
 

@@ -10,12 +10,9 @@ namespace Swashbuckle.Swagger.Annotations
     {
         public SwaggerResponseAttribute(HttpStatusCode statusCode, string description = null, Type type = null)
         {
-            StatusCode = (int)statusCode;
             Description = description;
             Type = type;
         }
-
-        public int StatusCode { get; private set; }
 
         public string Description { get; set; }
 

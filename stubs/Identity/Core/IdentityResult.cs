@@ -10,10 +10,6 @@ namespace Microsoft.AspNet.Identity
     {
         private static readonly IdentityResult success = new IdentityResult(true, new string[0]);
 
-        public IdentityResult(params string[] errors) : this(false, errors)
-        {
-        }
-
         protected IdentityResult(bool succeeded, IEnumerable<string> errors)
         {
             Succeeded = succeeded;
@@ -31,7 +27,7 @@ namespace Microsoft.AspNet.Identity
 
         public static IdentityResult Failed(params string[] errors)
         {
-            return new IdentityResult(errors);
+            return new IdentityResult(false, errors);
         }
     }
 }

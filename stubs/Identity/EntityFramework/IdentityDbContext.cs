@@ -14,8 +14,6 @@ namespace Microsoft.AspNet.Identity.EntityFramework
         {
         }
 
-        public virtual IDbSet<TUser> Users { get; set; }
-
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
             var users = modelBuilder.Entity<TUser>().ToTable("AspNetUsers");

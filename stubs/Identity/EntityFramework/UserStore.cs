@@ -22,7 +22,7 @@ namespace Microsoft.AspNet.Identity.EntityFramework
             this.context = context ?? throw new ArgumentNullException(nameof(context));
         }
 
-        public DbContext Context
+        private DbContext Context
         {
             get { return context ?? throw new ObjectDisposedException(GetType().Name); }
         }
@@ -119,7 +119,7 @@ namespace Microsoft.AspNet.Identity.EntityFramework
             this.context = context ?? throw new ArgumentNullException(nameof(context));
         }
 
-        public DbContext Context
+        private DbContext Context
         {
             get { return context ?? throw new ObjectDisposedException(GetType().Name); }
         }

@@ -24,7 +24,7 @@ namespace Owin
 
     public static class AppBuilderExtensions
     {
-        public static IDataProtectionProvider GetDataProtectionProvider(this IAppBuilder app)
+        internal static IDataProtectionProvider GetDataProtectionProvider(this IAppBuilder app)
         {
             return app.Properties.TryGetValue(OwinKeys.DataProtectionProvider, out var provider) ? provider as IDataProtectionProvider : null;
         }

@@ -51,7 +51,7 @@ namespace Microsoft.AspNet.Identity.Owin
             TokenLifespan = TimeSpan.FromDays(1);
         }
 
-        public IDataProtector Protector { get; private set; }
+        private IDataProtector Protector { get; set; }
 
         public TimeSpan TokenLifespan { get; set; }
 

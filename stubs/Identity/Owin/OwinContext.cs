@@ -13,8 +13,6 @@ namespace Microsoft.Owin
     /// </summary>
     public interface IOwinContext
     {
-        IDictionary<string, object> Environment { get; }
-
         IAuthenticationManager Authentication { get; }
 
         T Get<T>(string key);
@@ -25,7 +23,7 @@ namespace Microsoft.Owin
     /// <summary>
     /// A view over an environment dictionary; any number of them may wrap the same request's environment.
     /// </summary>
-    public class OwinContext : IOwinContext
+    internal class OwinContext : IOwinContext
     {
         public OwinContext(IDictionary<string, object> environment)
         {
@@ -33,7 +31,7 @@ namespace Microsoft.Owin
             Authentication = new AuthenticationManager(this);
         }
 
-        public IDictionary<string, object> Environment { get; private set; }
+        private IDictionary<string, object> Environment { get; set; }
 
         public IAuthenticationManager Authentication { get; private set; }
 
@@ -52,7 +50,7 @@ namespace Microsoft.Owin
     /// <summary>
     /// A link of the request pipeline that the startup builds with IAppBuilder.Use.
     /// </summary>
-    public abstract class OwinMiddleware
+    internal abstract class OwinMiddleware
     {
         protected OwinMiddleware(OwinMiddleware next)
         {

@@ -21,27 +21,17 @@ namespace Microsoft.Owin.Security.Cookies
         public CookieAuthenticationOptions()
         {
             AuthenticationType = "Cookies";
-            ExpireTimeSpan = TimeSpan.FromDays(14);
         }
 
         public string AuthenticationType { get; set; }
-
-        /// <summary>
-        /// The cookie's name; ".AspNet." and the authentication type when not set.
-        /// </summary>
-        public string CookieName { get; set; }
-
-        /// <summary>
-        /// How long a sign-in stays valid.
-        /// </summary>
-        public TimeSpan ExpireTimeSpan { get; set; }
     }
 
     /// <summary>
     /// Reads the sign-in cookie of each request into HttpContext.User (an identity of the options'
     /// authentication type with the signed-in claims), and writes or clears that cookie on sign-in and
     /// sign-out. The cookie holds the claims, the expiry time and an HMAC over them (HttpOnly; Secure on
-    /// HTTPS requests).
+    /// HTTPS requests). The cookie is named ".AspNet." and the authentication type, and a sign-in stays valid
+    /// for 14 days.
     /// </summary>
     internal class CookieAuthenticationMiddleware : OwinMiddleware, IAuthenticationHandler
     {
@@ -52,7 +42,7 @@ namespace Microsoft.Owin.Security.Cookies
         public CookieAuthenticationMiddleware(OwinMiddleware next, IAppBuilder app, CookieAuthenticationOptions options) : base(next)
         {
             this.options = options ?? throw new ArgumentNullException(nameof(options));
-            cookieName = options.CookieName ?? ".AspNet." + options.AuthenticationType;
+            cookieName = ".AspNet." + options.AuthenticationType;
             var provider = app.GetDataProtectionProvider()
                 ?? throw new InvalidOperationException("The host provides no data protection for the authentication cookie.");
             protector = provider.Create(typeof(CookieAuthenticationMiddleware).FullName, options.AuthenticationType);
@@ -97,7 +87,7 @@ namespace Microsoft.Owin.Security.Cookies
             {
                 using (var writer = new BinaryWriter(stream, Encoding.UTF8, true))
                 {
-                    writer.Write(DateTime.UtcNow.Add(options.ExpireTimeSpan).Ticks);
+                    writer.Write(DateTime.UtcNow.AddDays(14).Ticks);
                     writer.Write(identity.AuthenticationType);
                     writer.Write(identity.NameClaimType);
                     writer.Write(identity.RoleClaimType);
