@@ -1,7 +1,7 @@
 // Stand-in for Microsoft SQL Server (which can't be had here): runs the translated statements on
 // SQLite through Microsoft.Data.Sqlite and gives their results SQL Server's types: the declared
-// column type where there is one, else the type the expression has in T-SQL, else the type of the
-// values. Every answer comes from the database file.
+// column type where there is one, else the type the expression has in T-SQL, else nvarchar.
+// Every answer comes from the database file.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,7 +22,7 @@ namespace SqlServerStandIn
         }
     }
 
-    enum SqlType { Int, BigInt, Bit, NVarChar, DateTime, Float, VarBinary }
+    enum SqlType { Int, BigInt, Bit, NVarChar, DateTime }
 
     sealed class ResultColumn
     {
@@ -33,7 +33,7 @@ namespace SqlServerStandIn
 
     /// <summary>
     /// What one statement gave: a result set (Columns and Rows) or a row count. Row values are
-    /// already of the column's CLR type (int, long, bool, string, DateTime, double, byte[]) or null.
+    /// already of the column's CLR type (int, long, bool, string, DateTime) or null.
     /// </summary>
     sealed class StatementResult
     {
@@ -65,16 +65,8 @@ namespace SqlServerStandIn
                 cmd.CommandText = "PRAGMA journal_mode=WAL;";
                 cmd.ExecuteNonQuery();
             }
-            // Asked by Entity Framework 6 when it picks its SQL generation.
-            conn.CreateFunction("serverproperty", (string name) => name?.ToLowerInvariant() switch
-            {
-                "engineedition" => (object)3,
-                "productversion" => Program.Version,
-                "edition" => "SQL Server stand-in on SQLite",
-                _ => null
-            });
-            conn.CreateFunction("getdate", () => DateTime.Now.ToString(DateFormat, CultureInfo.InvariantCulture));
-            conn.CreateFunction("sysdatetime", () => DateTime.Now.ToString(DateFormat, CultureInfo.InvariantCulture));
+            // SERVERPROPERTY('EngineEdition') is asked by Entity Framework 6 when it picks its SQL generation.
+            conn.CreateFunction("serverproperty", (string name) => string.Equals(name, "EngineEdition", StringComparison.OrdinalIgnoreCase) ? (object)3 : null);
             return conn;
         }
 
@@ -123,10 +115,7 @@ namespace SqlServerStandIn
                 case null: return DBNull.Value;
                 case bool b: return b ? 1L : 0L;
                 case DateTime d: return d.ToString(DateFormat, CultureInfo.InvariantCulture);
-                case decimal m: return (double)m;
-                case float f: return (double)f;
-                case Guid g: return g.ToString().ToUpperInvariant();
-                case byte or short or int: return System.Convert.ToInt64(v);
+                case int i: return (long)i;
                 default: return v;
             }
         }
@@ -156,25 +145,25 @@ namespace SqlServerStandIn
                 {
                     var name = r.GetName(i);
                     tr.AliasTypes.TryGetValue(name, out var aliasType);
-                    var type = TypeOf(aliasType) ?? TypeOf(declared[i]) ?? ValueType(raw.Select(x => x[i]));
+                    var type = TypeOf(aliasType) ?? TypeOf(declared[i]) ?? SqlType.NVarChar;
                     if (type == SqlType.Int && raw.Any(x => x[i] is long l && (l > int.MaxValue || l < int.MinValue)))
                         type = SqlType.BigInt;
                     columns[i] = new ResultColumn { Name = name, Type = type };
                 }
                 var rows = raw.Select(row => row.Select((v, i) => ToClr(v, columns[i].Type)).ToArray()).ToList();
-                foreach (var c in columns.Where(c => c.Type == SqlType.NVarChar || c.Type == SqlType.VarBinary))
+                foreach (var c in columns.Where(c => c.Type == SqlType.NVarChar))
                 {
                     int i = Array.IndexOf(columns, c);
-                    c.Max = c.Type == SqlType.VarBinary || rows.Any(x => x[i] is string s && s.Length > 4000);
+                    c.Max = rows.Any(x => x[i] is string s && s.Length > 4000);
                 }
                 return new StatementResult { Columns = columns, Rows = rows, Cmd = 0xC1, HasCount = true, Count = rows.Count };
             }
         }
 
         /// <summary>
-        /// SQL Server type for a declared or cast type name. SQLite's own names for value classes
-        /// map too (INTEGER int, REAL float, TEXT nvarchar); BLOB, which SQLite gives for NULL
-        /// expressions, and unknown names give null.
+        /// SQL Server type for a declared or cast type name: those of the schema and of the casts sent
+        /// (bit, int, bigint, datetime, nvarchar), and SQLite's INTEGER and TEXT. BLOB, which SQLite
+        /// gives for NULL expressions, and other names give null.
         /// </summary>
         static SqlType? TypeOf(string name)
         {
@@ -185,25 +174,11 @@ namespace SqlServerStandIn
             switch (s.Trim())
             {
                 case "bit": return SqlType.Bit;
-                case "int": case "integer": case "smallint": case "tinyint": return SqlType.Int;
+                case "int": case "integer": return SqlType.Int;
                 case "bigint": return SqlType.BigInt;
-                case "datetime": case "datetime2": case "date": case "smalldatetime": return SqlType.DateTime;
-                case "float": case "real": case "double": case "decimal": case "numeric": case "money": return SqlType.Float;
-                case "varbinary": case "binary": case "image": return SqlType.VarBinary;
-                case "uniqueidentifier": return SqlType.NVarChar;
+                case "datetime": return SqlType.DateTime;
             }
             return s.Contains("char") || s.EndsWith("text") ? SqlType.NVarChar : null;
-        }
-
-        static SqlType ValueType(IEnumerable<object> values)
-        {
-            switch (values.FirstOrDefault(v => v != null))
-            {
-                case long: return SqlType.Int;
-                case double: return SqlType.Float;
-                case byte[]: return SqlType.VarBinary;
-                default: return SqlType.NVarChar;
-            }
         }
 
         static object ToClr(object v, SqlType type)
@@ -213,26 +188,16 @@ namespace SqlServerStandIn
             switch (type)
             {
                 case SqlType.Int:
+                    return (int)(long)v;
                 case SqlType.BigInt:
-                    long l;
-                    if (v is long x) l = x;
-                    else if (v is double d) l = (long)d;
-                    else if (!long.TryParse(v.ToString(), NumberStyles.Integer, inv, out l))
-                        throw new SqlError(245, "Conversion failed when converting the nvarchar value '" + v + "' to data type int.");
-                    return type == SqlType.Int ? (object)(int)l : l;
+                    return (long)v;
                 case SqlType.Bit:
-                    if (v is string s)
-                        return s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase);
-                    return System.Convert.ToDouble(v, inv) != 0;
-                case SqlType.Float:
-                    return System.Convert.ToDouble(v is byte[] ? 0 : v, inv);
+                    return (long)v != 0;
                 case SqlType.DateTime:
                     if (v is string ds && DateTime.TryParse(ds, inv, DateTimeStyles.None, out var dt)) return dt;
                     throw new SqlError(241, "Conversion failed when converting date and/or time from character string.");
-                case SqlType.VarBinary:
-                    return v as byte[] ?? System.Text.Encoding.UTF8.GetBytes(System.Convert.ToString(v, inv));
                 default:
-                    return v is double f ? f.ToString("R", inv) : v is byte[] b ? System.Convert.ToHexString(b) : System.Convert.ToString(v, inv);
+                    return System.Convert.ToString(v, inv);
             }
         }
 

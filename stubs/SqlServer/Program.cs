@@ -17,9 +17,6 @@ namespace SqlServerStandIn
 {
     static class Program
     {
-        /// <summary>The version reported at login: SQL Server 2016, which EF6 treats as 2012 and later.</summary>
-        public const string Version = "13.0.4001.0";
-
         static int Main(string[] args)
         {
             int port = 14330;
@@ -433,63 +430,29 @@ namespace SqlServerStandIn
             }
         }
 
-        /// <summary>Reads one RPC parameter: its TYPE_INFO and its value, as a CLR value or null.</summary>
+        /// <summary>
+        /// Reads one RPC parameter: its TYPE_INFO and its value, as a CLR value or null. SqlClient sends
+        /// the app's Int, Bit, DateTime and NVarChar parameters (and Entity Framework's strings and bools)
+        /// as INTN, BITN, DATETIMN and NVARCHAR, the last as PLP when it is nvarchar(max).
+        /// </summary>
         static object ReadValue(byte[] m, ref int p)
         {
             byte type = m[p++];
             int len;
             switch (type)
             {
-                case 0x1F: return null;
-                case 0x30: return m[p++];
-                case 0x32: return m[p++] != 0;
-                case 0x34: p += 2; return BitConverter.ToInt16(m, p - 2);
-                case 0x38: p += 4; return BitConverter.ToInt32(m, p - 4);
-                case 0x7F: p += 8; return BitConverter.ToInt64(m, p - 8);
-                case 0x3E: p += 8; return BitConverter.ToDouble(m, p - 8);
-                case 0x3B: p += 4; return (double)BitConverter.ToSingle(m, p - 4);
-                case 0x3D: p += 8; return DateTimeFrom(m, p - 8);
-                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x6E: case 0x24: // INTN BITN FLTN DATETIMN MONEYN GUIDN
+                case 0x26: case 0x68: case 0x6F: // INTN BITN DATETIMN
                     p++;
                     len = m[p++];
                     if (len == 0) return null;
                     p += len;
-                    return Fixed(type, m, p - len, len);
-                case 0x6A: case 0x6C: // DECIMALN NUMERICN
-                {
-                    p++;
-                    p++;
-                    int scale = m[p++];
-                    len = m[p++];
-                    if (len == 0) return null;
-                    var magnitude = new System.Numerics.BigInteger(new ReadOnlySpan<byte>(m, p + 1, len - 1), isUnsigned: true);
-                    decimal v = (decimal)magnitude / (decimal)Math.Pow(10, scale);
-                    v = m[p] == 1 ? v : -v;
-                    p += len;
-                    return v;
-                }
-                case 0x28: // DATEN
-                    len = m[p++];
-                    if (len == 0) return null;
-                    p += 3;
-                    return new DateTime(1, 1, 1).AddDays(m[p - 3] | (m[p - 2] << 8) | (m[p - 1] << 16));
-                case 0x2A: // DATETIME2N
-                {
-                    int scale = m[p++];
-                    len = m[p++];
-                    if (len == 0) return null;
-                    long time = 0;
-                    for (int i = len - 4; i >= 0; i--) time = (time << 8) | m[p + i];
-                    int days = m[p + len - 3] | (m[p + len - 2] << 8) | (m[p + len - 1] << 16);
-                    p += len;
-                    return new DateTime(1, 1, 1).AddDays(days).AddTicks(time * (long)Math.Pow(10, 7 - scale));
-                }
-                case 0xE7: case 0xEF: case 0xA7: case 0xAF: case 0xA5: case 0xAD: // (N)VARCHAR (N)CHAR VARBINARY BINARY
+                    if (type == 0x26) return BitConverter.ToInt32(m, p - len);
+                    if (type == 0x68) return m[p - len] != 0;
+                    return DateTimeFrom(m, p - len);
+                case 0xE7: // NVARCHAR
                 {
                     int max = BitConverter.ToUInt16(m, p);
-                    p += 2;
-                    bool text = type != 0xA5 && type != 0xAD;
-                    if (text) p += 5;
+                    p += 2 + 5;
                     byte[] data;
                     if (max == 0xFFFF) data = ReadPlp(m, ref p);
                     else
@@ -501,37 +464,10 @@ namespace SqlServerStandIn
                         Buffer.BlockCopy(m, p, data, 0, len);
                         p += len;
                     }
-                    if (data == null) return null;
-                    if (type == 0xE7 || type == 0xEF) return Encoding.Unicode.GetString(data);
-                    return text ? Encoding.Latin1.GetString(data) : data;
-                }
-                case 0x63: case 0x23: case 0x22: // NTEXT TEXT IMAGE
-                {
-                    p += 4;
-                    if (type != 0x22) p += 5;
-                    len = BitConverter.ToInt32(m, p);
-                    p += 4;
-                    if (len < 0) return null;
-                    p += len;
-                    if (type == 0x63) return Encoding.Unicode.GetString(m, p - len, len);
-                    if (type == 0x23) return Encoding.Latin1.GetString(m, p - len, len);
-                    return m.AsSpan(p - len, len).ToArray();
+                    return data == null ? null : Encoding.Unicode.GetString(data);
                 }
                 default:
                     throw new SqlError(8009, "The incoming tabular data stream (TDS) remote procedure call (RPC) protocol stream is incorrect. Parameter type 0x" + type.ToString("X2") + " is not supported here.");
-            }
-        }
-
-        static object Fixed(byte type, byte[] m, int p, int len)
-        {
-            switch (type)
-            {
-                case 0x26: return len == 1 ? m[p] : len == 2 ? BitConverter.ToInt16(m, p) : len == 4 ? BitConverter.ToInt32(m, p) : (object)BitConverter.ToInt64(m, p);
-                case 0x68: return m[p] != 0;
-                case 0x6D: return len == 4 ? BitConverter.ToSingle(m, p) : BitConverter.ToDouble(m, p);
-                case 0x6F: return len == 8 ? DateTimeFrom(m, p) : new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(m, p)).AddMinutes(BitConverter.ToUInt16(m, p + 2));
-                case 0x6E: return len == 4 ? BitConverter.ToInt32(m, p) / 10000m : (((long)BitConverter.ToInt32(m, p) << 32) | BitConverter.ToUInt32(m, p + 4)) / 10000m;
-                default: return new Guid(new ReadOnlySpan<byte>(m, p, 16));
             }
         }
 
@@ -618,9 +554,7 @@ namespace SqlServerStandIn
                     case SqlType.Int: U8(0x26); U8(4); break;
                     case SqlType.BigInt: U8(0x26); U8(8); break;
                     case SqlType.Bit: U8(0x68); U8(1); break;
-                    case SqlType.Float: U8(0x6D); U8(8); break;
                     case SqlType.DateTime: U8(0x6F); U8(8); break;
-                    case SqlType.VarBinary: U8(0xA5); U16(0xFFFF); break;
                     default: U8(0xE7); U16(c.Max ? 0xFFFF : 8000); Bytes(Collation); break;
                 }
                 BVarChar(c.Name);
@@ -639,7 +573,6 @@ namespace SqlServerStandIn
                 case SqlType.Int: if (v == null) U8(0); else { U8(4); I32((int)v); } break;
                 case SqlType.BigInt: if (v == null) U8(0); else { U8(8); I64((long)v); } break;
                 case SqlType.Bit: if (v == null) U8(0); else { U8(1); U8((bool)v ? 1 : 0); } break;
-                case SqlType.Float: if (v == null) U8(0); else { U8(8); Bytes(BitConverter.GetBytes((double)v)); } break;
                 case SqlType.DateTime:
                     if (v == null) U8(0);
                     else
@@ -654,7 +587,7 @@ namespace SqlServerStandIn
                     }
                     break;
                 default:
-                    var data = v == null ? null : v as byte[] ?? Encoding.Unicode.GetBytes((string)v);
+                    var data = v == null ? null : Encoding.Unicode.GetBytes((string)v);
                     if (!c.Max)
                     {
                         if (data == null) U16(0xFFFF);

@@ -1,8 +1,7 @@
 // Stand-in for Microsoft SQL Server (which can't be had here): turns the T-SQL that the app's
 // managers and Entity Framework 6 send into SQLite SQL. Only the forms they use are translated:
 // [brackets], N'...' literals, the dbo schema, INSERT/DELETE without INTO/FROM, TOP n and TOP(n),
-// UPDATE TOP(n), OFFSET ... FETCH NEXT, nvarchar(max), IDENTITY columns, scope_identity() and
-// @@ROWCOUNT, and statements that follow each other without a semicolon.
+// UPDATE TOP(n), OFFSET ... FETCH NEXT, nvarchar(max), IDENTITY columns and LEN.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -93,12 +92,6 @@ namespace SqlServerStandIn
                     i += 2;
                     continue;
                 }
-                if (two == "!<" || two == "!>")
-                {
-                    list.Add(new Tok(TokKind.Sym, two == "!<" ? ">=" : "<="));
-                    i += 2;
-                    continue;
-                }
                 list.Add(new Tok(TokKind.Sym, c.ToString()));
                 i++;
             }
@@ -127,62 +120,26 @@ namespace SqlServerStandIn
             throw new SqlError(105, "Unclosed quotation mark after the character string '" + sb + "'.");
         }
 
-        /// <summary>
-        /// Splits a batch into statements: at semicolons, at GO lines, and where T-SQL lets a new
-        /// statement begin without one (EF6 sends "INSERT ... VALUES (...)" and "SELECT ..." on
-        /// separate lines).
-        /// </summary>
+        /// <summary>Splits a batch into statements at the semicolons outside parentheses.</summary>
         public static List<List<Tok>> Split(string batch)
         {
             var statements = new List<List<Tok>>();
-            var lines = batch.Replace("\r\n", "\n").Split('\n');
-            var part = new StringBuilder();
-            foreach (var line in lines.Append("GO"))
+            var cur = new List<Tok>();
+            int depth = 0;
+            foreach (var t in Tokenize(batch))
             {
-                if (!line.Trim().Equals("GO", StringComparison.OrdinalIgnoreCase))
+                if (depth == 0 && t.IsSym(";"))
                 {
-                    part.Append(line).Append('\n');
+                    if (cur.Count > 0) statements.Add(cur);
+                    cur = new List<Tok>();
                     continue;
                 }
-                var cur = new List<Tok>();
-                int depth = 0;
-                foreach (var t in Tokenize(part.ToString()))
-                {
-                    if (depth == 0 && (t.IsSym(";") || (cur.Count > 0 && t.Kind == TokKind.Word && StartsStatement(t, cur))))
-                    {
-                        if (cur.Count > 0) statements.Add(cur);
-                        cur = new List<Tok>();
-                        if (t.IsSym(";")) continue;
-                    }
-                    if (t.IsSym("(")) depth++;
-                    else if (t.IsSym(")")) depth--;
-                    cur.Add(t);
-                }
-                if (cur.Count > 0) statements.Add(cur);
-                part.Clear();
+                if (t.IsSym("(")) depth++;
+                else if (t.IsSym(")")) depth--;
+                cur.Add(t);
             }
+            if (cur.Count > 0) statements.Add(cur);
             return statements;
-        }
-
-        static bool StartsStatement(Tok t, List<Tok> cur)
-        {
-            var prev = cur[cur.Count - 1];
-            var first = cur[0];
-            if (prev.IsWord("ON")) return false;
-            switch (t.Text.ToUpperInvariant())
-            {
-                case "SELECT":
-                    if (prev.IsWord("UNION") || prev.IsWord("ALL") || prev.IsWord("EXCEPT") || prev.IsWord("INTERSECT")) return false;
-                    if (first.IsWord("INSERT") && !cur.Any(x => x.IsWord("VALUES"))) return false;
-                    return !first.IsWord("CREATE");
-                case "SET":
-                    return !first.IsWord("UPDATE") || cur.Any(x => x.IsWord("SET"));
-                case "INSERT": case "UPDATE": case "DELETE": case "CREATE": case "DROP": case "ALTER":
-                case "DECLARE": case "COMMIT": case "ROLLBACK": case "TRUNCATE": case "EXEC": case "EXECUTE":
-                    return true;
-                default:
-                    return false;
-            }
         }
 
         static Tok W(string w) => new Tok(TokKind.Word, w);
@@ -207,8 +164,6 @@ namespace SqlServerStandIn
             var res = new Translated();
             string verb = t[0].Kind == TokKind.Word ? t[0].Text.ToUpperInvariant() : "";
             res.Cmd = verb switch { "SELECT" => 0xC1, "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
-            if (verb == "SET" || verb == "USE")
-                return res;
             if (t.Count < 2)
                 throw new SqlError(102, "Incorrect syntax near '" + t[0].Text + "'.");
 
@@ -237,15 +192,8 @@ namespace SqlServerStandIn
             {
                 var x = t[i];
                 bool call = i + 1 < t.Count && t[i + 1].IsSym("(");
-                if (x.Kind == TokKind.Var && (x.Text.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase) || x.Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase)))
-                {
-                    t[i] = W(x.Text.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase) ? "changes" : "last_insert_rowid");
-                    t.InsertRange(i + 1, new[] { S("("), S(")") });
-                }
-                else if (call && x.IsWord("scope_identity")) t[i] = W("last_insert_rowid");
-                else if (call && x.IsWord("len")) t[i] = W("length");
-                else if (call && x.IsWord("isnull")) t[i] = W("ifnull");
-                else if (x.IsWord("max") && i >= 2 && t[i - 1].IsSym("(") && i + 1 < t.Count && t[i + 1].IsSym(")") && (IsTextType(t[i - 2]) || t[i - 2].IsName("varbinary")))
+                if (call && x.IsWord("len")) t[i] = W("length");
+                else if (x.IsWord("max") && i >= 2 && t[i - 1].IsSym("(") && i + 1 < t.Count && t[i + 1].IsSym(")") && IsTextType(t[i - 2]))
                     t[i] = new Tok(TokKind.Num, "-1");
             }
 
@@ -269,16 +217,13 @@ namespace SqlServerStandIn
                 t.AddRange(sub);
             }
 
-            // SELECT [DISTINCT] TOP n / TOP (n) ...  =>  SELECT ... LIMIT n, at the end of that SELECT.
+            // SELECT TOP n / TOP (n) ...  =>  SELECT ... LIMIT n, at the end of that SELECT.
             while (true)
             {
                 int s = -1;
-                for (int i = 0; i < t.Count && s < 0; i++)
+                for (int i = 0; i + 1 < t.Count && s < 0; i++)
                 {
-                    if (!t[i].IsWord("SELECT")) continue;
-                    int j = i + 1;
-                    if (j < t.Count && (t[j].IsWord("DISTINCT") || t[j].IsWord("ALL"))) j++;
-                    if (j < t.Count && t[j].IsWord("TOP")) s = j;
+                    if (t[i].IsWord("SELECT") && t[i + 1].IsWord("TOP")) s = i + 1;
                 }
                 if (s < 0) break;
                 int end;
@@ -294,8 +239,6 @@ namespace SqlServerStandIn
                     limit = new List<Tok> { t[s + 1] };
                     end = s + 2;
                 }
-                if (end < t.Count && (t[end].IsWord("PERCENT") || t[end].IsWord("WITH")))
-                    throw new SqlError(102, "Incorrect syntax near '" + t[end].Text + "'.");
                 t.RemoveRange(s, end - s);
                 int d = 0, k = s;
                 for (; k < t.Count; k++)
@@ -365,8 +308,8 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// CREATE TABLE: "x int IDENTITY(1,1) ... PRIMARY KEY" becomes "x INTEGER PRIMARY KEY
-        /// AUTOINCREMENT ...", text columns compare without case as under SQL Server's default
-        /// collation, and CLUSTERED/NONCLUSTERED go.
+        /// AUTOINCREMENT ...", and text columns compare without case as under SQL Server's default
+        /// collation.
         /// </summary>
         static List<Tok> CreateTable(List<Tok> t)
         {
@@ -387,14 +330,14 @@ namespace SqlServerStandIn
                     def = new List<Tok>();
                     continue;
                 }
-                if (!x.IsWord("CLUSTERED") && !x.IsWord("NONCLUSTERED")) def.Add(x);
+                def.Add(x);
             }
             return result;
         }
 
         static List<Tok> ColumnDefinition(List<Tok> d)
         {
-            if (d.Count < 2 || new[] { "CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK" }.Any(w => d[0].IsWord(w)))
+            if (d.Count < 2 || d[0].IsWord("PRIMARY"))
                 return d;
             int typeEnd = d.Count > 2 && d[2].IsSym("(") ? MatchParen(d, 2) + 1 : 2;
             var rest = d.Skip(typeEnd).ToList();
@@ -415,8 +358,8 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// SQL Server types of aliased expressions in select lists, as the server would give them:
-        /// cast(x as T) and CONVERT(T, x) give T, COUNT gives int, ROW_NUMBER bigint, a CASE the type
-        /// of its first THEN. An alias that only renames another alias (EF6's outer
+        /// cast(x as T) gives T, COUNT gives int, ROW_NUMBER() OVER (...) bigint, a CASE the type of
+        /// its first THEN. An alias that only renames another alias (EF6's outer
         /// "[Project1].[C1] AS [C1]") takes that alias's type.
         /// </summary>
         static Dictionary<string, string> AliasTypes(List<Tok> t)
@@ -440,8 +383,6 @@ namespace SqlServerStandIn
                     {
                         if (!types.ContainsKey(alias)) types[alias] = type;
                     }
-                    else if (item.Count == 1 && item[0].IsNameToken)
-                        renames.Add(new KeyValuePair<string, string>(alias, item[0].Text));
                     else if (item.Count == 3 && item[1].IsSym(".") && item[2].IsNameToken)
                         renames.Add(new KeyValuePair<string, string>(alias, item[2].Text));
                 }
@@ -468,8 +409,6 @@ namespace SqlServerStandIn
             if (item[1].IsSym("(") && MatchParen(item, 1) == item.Count - 1)
             {
                 if (head.IsWord("COUNT")) return "int";
-                if (head.IsWord("COUNT_BIG") || head.IsWord("ROW_NUMBER")) return "bigint";
-                if (head.IsWord("CONVERT")) return item[2].Text;
                 if (head.IsWord("CAST"))
                 {
                     int as_ = FindAtDepth0(item, 2, "AS");
