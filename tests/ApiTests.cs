@@ -43,6 +43,10 @@ namespace obviLor.Tests
                 var error = anonymous.Get("api/sandbox/" + path, HttpStatusCode.InternalServerError);
                 Assert.Contains("Blargh message!", error.ToString());
             }
+            // an unhandled exception shows its message, not its type or stack trace
+            var unhandled = anonymous.Get("api/sandbox/ThrowException", HttpStatusCode.InternalServerError);
+            Assert.Null(unhandled["StackTrace"]);
+            Assert.Null(unhandled["ExceptionType"]);
         }
 
         [Fact]

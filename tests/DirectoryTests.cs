@@ -26,6 +26,7 @@ namespace obviLor.Tests
         [Fact]
         public void DirectoryUsersGroupsAndSignIn()
         {
+            var localGroup = (string)stack.Admin.Post("api/groups", new { Name = stack.Unique("local"), Description = "" }, HttpStatusCode.Created)["Id"];
             UseAD(true);
             try
             {
@@ -59,6 +60,16 @@ namespace obviLor.Tests
                 aliceClient.Get($"api/getPodFile/{id}");
                 bobClient.Get($"api/getPodFile/{id}");
                 carolClient.Get($"api/getPodFile/{id}", HttpStatusCode.Forbidden);
+
+                // a grant to a group the directory doesn't know admits no one, and the grants after it still count
+                var mixed = (int)Files.Create(stack.Admin, "pod", "", stack.Unique("ad") + ".rdlx")["Id"];
+                stack.Admin.Post("api/updatePodPermissions", new
+                {
+                    Id = mixed.ToString(), isPrivate = true, isSeparate = true,
+                    Permissions = new object[] { new { Read = true, Group = new { Id = localGroup } }, new { Read = true, User = new { Id = (string)alice["Id"] } } },
+                });
+                aliceClient.Get($"api/getPodFile/{mixed}");
+                carolClient.Get($"api/getPodFile/{mixed}", HttpStatusCode.Forbidden);
 
                 var groups = stack.Admin.Get("api/groups?pageSize=1000")["Data"];
                 Assert.Contains(groups, g => (string)g["Id"] == Sid + "1201" && (string)g["Name"] == "Engineering");

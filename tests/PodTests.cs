@@ -51,6 +51,8 @@ namespace obviLor.Tests
             var page = stack.Admin.Get($"api/getPodFilesPage?path={folder}/&pageSize=2&startIndex=0");
             Assert.Equal(3, (int)page["TotalNumItems"]);
             Assert.Equal(new[] { "sub", "a.rdlx" }, page["Data"].Select(p => (string)p["Name"]));
+            page = stack.Admin.Get($"api/getPodFilesPage?path={folder}/&pageSize=2&startIndex=2");
+            Assert.Equal(new[] { "b.rdlx" }, page["Data"].Select(p => (string)p["Name"]));
         }
 
         [Fact]
@@ -63,6 +65,14 @@ namespace obviLor.Tests
             stack.Admin.Upload($"api/uploadPodFile/{id}?replace=true", "x.rdlx", "<pod><broken", HttpStatusCode.InternalServerError);
             var read = stack.Admin.Get($"api/getPodFile/{id}");
             Assert.Equal(guid, (string)read["BodyItems"].Single()["Guid"]);
+            Assert.Equal(Files.Pod(guid), stack.Admin.Http.GetStringAsync($"api/downloadPodFile/{id}").Result);
+
+            // an upload whose body can't be read keeps the file it was to replace
+            var broken = new System.Net.Http.StringContent("--cut\r\nContent-Disposition: form-data; name=\"file\"; filename=\"x.rdlx\"\r\n\r\n<pod>");
+            broken.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse("multipart/form-data; boundary=cut");
+            Assert.Equal(HttpStatusCode.InternalServerError, stack.Admin.Http.PostAsync($"api/uploadPodFile/{id}?replace=true", broken).Result.StatusCode);
+            stack.Admin.Get($"api/checkPodFile/{id}");
+            Assert.Equal(guid, (string)stack.Admin.Get($"api/getPodFile/{id}")["BodyItems"].Single()["Guid"]);
             Assert.Equal(Files.Pod(guid), stack.Admin.Http.GetStringAsync($"api/downloadPodFile/{id}").Result);
 
             var newGuid = Guid.NewGuid().ToString();

@@ -36,11 +36,20 @@ namespace obviLor.Tests
 
             Assert.Equal(id, (int)stack.Admin.Get($"api/getTemplates?path={folder}/").Single()["Id"]);
             Assert.Equal(1, (int)stack.Admin.Get($"api/getTemplatesPage?path={folder}/&pageSize=5")["TotalNumItems"]);
+            Assert.Empty(stack.Admin.Get($"api/getTemplatesPage?path={folder}/&pageSize=5&startIndex=1")["Data"]);
             Assert.Contains(folder + "/", stack.Admin.Get("api/getTemplatePaths").Select(p => (string)p));
 
             var filled = stack.Admin.Post("api/templateVarVals", new[] { t });
             var region = filled[0]["Variables"].First(v => (string)v["Name"] == "region");
             Assert.Equal(new[] { "North", "South" }, region["PossibleVals"].Select(v => (string)v));
+        }
+
+        [Fact]
+        public void AFailedProcessingClearsTheProcessingMark()
+        {
+            var id = (int)Files.Create(stack.Admin, "template", "", stack.Unique("bad") + ".docx")["Id"];
+            stack.Admin.Upload($"api/uploadTemplate/{id}", "t.docx", "not xml", HttpStatusCode.InternalServerError);
+            stack.Admin.Get($"api/checkTemplate/{id}");
         }
 
         [Fact]

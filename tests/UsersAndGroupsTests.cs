@@ -31,6 +31,10 @@ namespace obviLor.Tests
             Assert.Equal(new[] { "Normal" }, user["Roles"].Select(r => (string)r));
             Assert.True((bool)user["Active"]);
             normal.Get("api/users", HttpStatusCode.Forbidden);
+            // a user made without a roles list has none
+            var name = stack.Unique("noroles") + "@example.com";
+            var bare = stack.Admin.Post("api/users", new { Username = name, Password = "User-pass1", FirstName = "F", LastName = "L" }, HttpStatusCode.Created);
+            Assert.Empty(bare["Roles"]);
         }
 
         [Fact]
@@ -107,6 +111,7 @@ namespace obviLor.Tests
             var page = stack.Admin.Get("api/groups?pageSize=1&startIndex=0");
             Assert.Equal((int)all["TotalNumItems"], (int)page["TotalNumItems"]);
             Assert.Single(page["Data"]);
+            Assert.Equal(all["Data"][1]["Id"], stack.Admin.Get("api/groups?pageSize=1&startIndex=1")["Data"].Single()["Id"]);
         }
 
         [Fact]

@@ -45,8 +45,21 @@ namespace obviLor.BusinessLogic
                 // create an array to dispose of attachements in
                 IList<Attachment> attachments = assembleAttachments(attachmentFiles);
 
-                // create the email message
-                using (MailMessage msg = getMsg(emailConfig.FromAddress, to, subject, body, attachments))
+                // create the email message; if that fails, the attachments' files are released here
+                MailMessage message;
+                try
+                {
+                    message = getMsg(emailConfig.FromAddress, to, subject, body, attachments);
+                }
+                catch (Exception)
+                {
+                    foreach (Attachment attach in attachments)
+                    {
+                        attach.Dispose();
+                    }
+                    throw;
+                }
+                using (MailMessage msg = message)
                 {
                     // setup the smtp client
                     smtp.EnableSsl = emailConfig.EnableSSL;

@@ -96,7 +96,7 @@ namespace obviLor.BusinessLogic
 				{
 					var reportFiles = new Dictionary<string, string>();
 					var scheduledReportOptions = options as ScheduledReportOptions;
-					var scheduleName = null != scheduledReportOptions?.Schedule ? scheduledReportOptions.Schedule.name : "";
+					var scheduleName = null != scheduledReportOptions?.Schedule ? scheduledReportOptions.Schedule.name : Path.GetFileNameWithoutExtension(template.Name);
 					reportFiles.Add(GetReportFileName(guid, options.OutputFormat), scheduleName + "." + options.OutputFormat);  // file name of report, name users download
 					EmailService.Send(new[] { email.to }, email.subject, email.body, reportFiles);
 				}
@@ -199,12 +199,16 @@ namespace obviLor.BusinessLogic
 					var res = DatasourceBuilderMap[rep].DynamicInvoke(ds) as Tuple<string, IReportDataSource>;
 					string repTemplateName = res.Item1;
 					IReportDataSource repTemplateDatasource = res.Item2;
-					if (null != variablesMap && null != vars && vars.Length > 0)
+					if (null != variablesMap && variablesMap.Count > 0)
 						repTemplateDatasource.Map = variablesMap;
 					dataSourceMap.Add(repTemplateName, repTemplateDatasource);
 				}
 			}
-			report.ProcessData(dataSourceMap);
+			try {
+				report.ProcessData(dataSourceMap);
+			} finally {
+				foreach (var repTemplateDatasource in dataSourceMap.Values) repTemplateDatasource.Close();
+			}
 		}
 
 		private static Dictionary<string, object> BuildVariables(Template t, ReportVariable[] variables)
@@ -299,8 +303,9 @@ namespace obviLor.BusinessLogic
 			}
 
             ConnectMode connectMode = ConnectMode.Identity;
-            if (null != ds.ODataProtocol && connectModeMap.ContainsKey(ds.ODataProtocol))
-                connectMode = connectModeMap[ds.ODataProtocol];
+            var protocol = null != ds.ODataProtocol ? ds.ODataProtocol.Trim().ToLower() : null;
+            if (null != protocol && connectModeMap.ContainsKey(protocol))
+                connectMode = connectModeMap[protocol];
 
             var sb = new StringBuilder();
             if (null != ds.Uri) sb.Append("Url=" + ds.Uri + ";");

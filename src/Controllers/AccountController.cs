@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
 using System.Linq;
+using System.Configuration;
 
 namespace obviLor.Controllers
 {
@@ -174,7 +175,8 @@ namespace obviLor.Controllers
             var query = HttpUtility.ParseQueryString(string.Empty);
             query["code"] = code;
             query["email"] = model.Email;
-            var callbackUrl = new Uri(Request.RequestUri, RequestContext.VirtualPathRoot + "resetPassword?" + query.ToString());
+            // The link points at the configured address of the application, not at the host the request names.
+            var callbackUrl = new Uri(new Uri(ConfigurationManager.AppSettings["AppUrl"]), "resetPassword?" + query.ToString());
             
             await AppUserManager.SendEmailAsync(user.Id, "Reset Password", "You recently asked to reset your password for your Javelin account.  <a href=\"" + callbackUrl + "\">Click to reset your password now</a>");
 

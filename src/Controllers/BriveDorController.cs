@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Collections.Generic;
+using System.Linq;
 using obviLor.Controllers.Managers;
 using obviLor.BusinessLogic;
 using obviLor.Filters;
@@ -61,7 +62,7 @@ namespace obviLor.Controllers
             }
             catch (Exception)
             {
-               return options;
+               throw;
             } 
         }
 
@@ -85,7 +86,10 @@ namespace obviLor.Controllers
         [CustomAuthorize]
         public ScheduledReport updateReportSchedule([FromUri] int id, [FromBody] ScheduledReportOptions options)
         {
-            bool hasPermission = PermissionMgr.Instance.UserHasPermissionTemplate(options.TemplateId, User.Identity.GetUserId(), PermissionEnum.SCHEDULE);
+            // the right is needed on the schedule's present template as well as on the new one
+            ScheduledReport existing = SchedulerMgr.Instance.getScheduledReport(id);
+            bool hasPermission = PermissionMgr.Instance.UserHasPermissionTemplate(options.TemplateId, User.Identity.GetUserId(), PermissionEnum.SCHEDULE)
+                && (existing == null || PermissionMgr.Instance.UserHasPermissionTemplate(existing.Options.TemplateId, User.Identity.GetUserId(), PermissionEnum.SCHEDULE));
             if (!hasPermission)
                 throw CapabilityException("User does not have permissions to schedule report on given template.");
 
@@ -100,7 +104,7 @@ namespace obviLor.Controllers
         public IHttpActionResult getReportSchedules()
         {
             IList<ScheduledReport> scheduledReports = SchedulerMgr.Instance.getScheduledReports();
-            return Ok(scheduledReports);
+            return Ok(scheduledReports.Where(CanSchedule));
         }
 
         [Route("getReportSchedulesPage")]
@@ -109,6 +113,7 @@ namespace obviLor.Controllers
         public PagedResult<ScheduledReport> GetReportSchedulesPaged([FromUri] int pageSize = 20, [FromUri] int startIndex = 0)
         {
             PagedResult<ScheduledReport> pagedResults = SchedulerMgr.Instance.getScheduledReportsPaged(pageSize, startIndex);
+            pagedResults.Data = pagedResults.Data.Where(CanSchedule).ToList();
             return pagedResults;
         }
 
@@ -193,7 +198,7 @@ namespace obviLor.Controllers
         [CustomAuthorize]
         public List<Report> getReports()
         {
-            return ReportMgr.Instance.getRunReports();
+            return ReportMgr.Instance.getRunReports().FindAll(CanReadReport);
         }
 
         [Route("getReportsPage")]
@@ -202,7 +207,20 @@ namespace obviLor.Controllers
         public PagedResult<Report> GetReportsPaged([FromUri] int pageSize = 20, [FromUri] int startIndex = 0)
         {
             PagedResult<Report> pagedResults = ReportMgr.Instance.getRunReportsPaged(pageSize, startIndex);
+            pagedResults.Data = pagedResults.Data.Where(CanReadReport).ToList();
             return pagedResults;
+        }
+
+        /// <summary>Whether the user may see a schedule in the lists: the schedule right on its template.</summary>
+        private bool CanSchedule(ScheduledReport scheduledReport)
+        {
+            return PermissionMgr.Instance.UserHasPermissionTemplate(scheduledReport.Options.TemplateId, User.Identity.GetUserId(), PermissionEnum.SCHEDULE);
+        }
+
+        /// <summary>Whether the user may see a run in the lists: the right to read its template's generated reports.</summary>
+        private bool CanReadReport(Report runReport)
+        {
+            return PermissionMgr.Instance.UserHasPermissionTemplate(runReport.TemplateId, User.Identity.GetUserId(), PermissionEnum.READ_GEN_REPORT);
         }
 
         [Route("deleteReport/{guid}")]

@@ -163,10 +163,11 @@ namespace obviLor.Controllers
             var streamProvider = new RenamingMultipartFormDataStreamProvider(storageBasePath, podFile.Name);
 
             PodMgr.Instance.setPodFilesProcessing(id, true);
-            var sc = handlerForMultiPartWithCLRF();
-            await sc.ReadAsMultipartAsync(streamProvider);
             if (clearTask != null) await clearTask;
             try {
+                // a failed read of the upload restores the replaced file like a failed processing
+                var sc = handlerForMultiPartWithCLRF();
+                await sc.ReadAsMultipartAsync(streamProvider);
                 await PodMgr.Instance.processPodFile(id, false);
                 if (exists & replace) File.Delete(filePath + ".old");
             }

@@ -157,10 +157,11 @@ namespace obviLor.Controllers
             var streamProvider = new RenamingMultipartFormDataStreamProvider(storageBasePath, template.Name);
 
             TemplateMgr.Instance.setTemplateProcessing(id, true);
-            var sc = handlerForMultiPartWithCLRF();
-            await sc.ReadAsMultipartAsync(streamProvider);
             if (clearTask != null) await clearTask;
             try {
+                // a failed read of the upload restores the replaced file like a failed processing
+                var sc = handlerForMultiPartWithCLRF();
+                await sc.ReadAsMultipartAsync(streamProvider);
                 await TemplateMgr.Instance.processTemplate(id);
                 if (exists & replace) File.Delete(filePath + ".old");
             }

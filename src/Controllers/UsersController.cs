@@ -81,7 +81,8 @@ namespace obviLor.Controllers
                 return GetErrorResult(result);
             }
 
-            result = await AppUserManager.AddToRolesAsync(user.Id, model.Roles.ToArray());
+            // A request without a roles list makes a user without roles.
+            result = await AppUserManager.AddToRolesAsync(user.Id, model.Roles?.ToArray() ?? new string[0]);
 
             if (!result.Succeeded)
             {

@@ -13,8 +13,9 @@ namespace obviLor.Filters
     public class UnhandledExceptionFilter : ExceptionFilterAttribute
     {
         private readonly ConcurrentDictionary<Type, Tuple<HttpStatusCode?, Func<Exception, HttpRequestMessage, HttpResponseMessage>>> _filterHandlers = new ConcurrentDictionary<Type, Tuple<HttpStatusCode?, Func<Exception, HttpRequestMessage, HttpResponseMessage>>>();
+        // The client gets the exception's message, not its type or stack trace.
         private static readonly Func<Exception, HttpRequestMessage, HttpResponseMessage> DefaultHandler = (exception, request) => exception != null
-            ? request.CreateResponse(HttpStatusCode.InternalServerError, new HttpError(exception, true))
+            ? request.CreateResponse(HttpStatusCode.InternalServerError, new HttpError(exception.Message))
             : null;
 
         protected ConcurrentDictionary<Type, Tuple<HttpStatusCode?, Func<Exception, HttpRequestMessage, HttpResponseMessage>>> Handlers => _filterHandlers;

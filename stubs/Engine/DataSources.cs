@@ -18,6 +18,9 @@ namespace WindwardInterfaces.net.windward.api.csharp
         IDictionary<string, object> Map { get; set; }
 
         DataSourceDatasets Datasource { get; }
+
+        /// <summary>Releases what the data source holds open.</summary>
+        void Close();
     }
 }
 
@@ -62,6 +65,11 @@ namespace net.windward.datasource
         public DataSourceDatasets Datasource { get; } = new DataSourceDatasets();
 
         internal abstract void Open();
+
+        /// <summary>The ADO, OData and Salesforce drivers keep no connection past Open; the streams of the others go here.</summary>
+        public virtual void Close()
+        {
+        }
     }
 }
 
@@ -104,6 +112,12 @@ namespace net.windward.csharp.xml
         {
             DataLoader.ReadXml(data, schema);
         }
+
+        public override void Close()
+        {
+            data?.Dispose();
+            schema?.Dispose();
+        }
     }
 }
 
@@ -134,6 +148,11 @@ namespace WindwardReportsDrivers.net.windward.datasource
         internal override void Open()
         {
             DataLoader.ReadJson(data ?? new MemoryStream(DataLoader.Download(connection)));
+        }
+
+        public override void Close()
+        {
+            data?.Dispose();
         }
     }
 

@@ -1,7 +1,7 @@
 // Stand-in for Microsoft SQL Server (which can't be had here): turns the T-SQL that the app's
 // managers and Entity Framework 6 send into SQLite SQL. Only the forms they use are translated:
 // [brackets], N'...' literals, the dbo schema, INSERT/DELETE without INTO/FROM, TOP n and TOP(n),
-// UPDATE TOP(n), OFFSET ... FETCH NEXT, nvarchar(max), IDENTITY columns and LEN.
+// UPDATE TOP(n), OFFSET ... FETCH NEXT, nvarchar(max), IDENTITY columns, LEN and SCOPE_IDENTITY().
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -193,6 +193,7 @@ namespace SqlServerStandIn
                 var x = t[i];
                 bool call = i + 1 < t.Count && t[i + 1].IsSym("(");
                 if (call && x.IsWord("len")) t[i] = W("length");
+                else if (call && x.IsWord("scope_identity")) t[i] = W("last_insert_rowid");
                 else if (x.IsWord("max") && i >= 2 && t[i - 1].IsSym("(") && i + 1 < t.Count && t[i + 1].IsSym(")") && IsTextType(t[i - 2]))
                     t[i] = new Tok(TokKind.Num, "-1");
             }

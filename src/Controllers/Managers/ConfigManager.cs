@@ -145,37 +145,49 @@ namespace obviLor.Controllers.Managers
 
         /// <summary>
         /// Rewrites the table from the cache by deleting every row and then inserting one row per
-        /// key. Null values are stored as "", so after a reload they come back as "", not null. The
-        /// two parameters are created once and given new values for each row.
+        /// key, in one transaction, so a failed save keeps the stored rows. Null values are stored
+        /// as "", so after a reload they come back as "", not null. The two parameters are created
+        /// once and given new values for each row.
         /// </summary>
         public void SaveConfigProperties()
         {
-            DeleteConfigProperties();
-
             using (SqlConnection conn = new SqlConnection(connStr()))
             {
                 conn.Open();
 
+                SqlTransaction transaction = conn.BeginTransaction();
                 SqlCommand cmd = conn.CreateCommand();
+                cmd.Transaction = transaction;
+                cmd.CommandText = String.Format("DELETE FROM {0};",
+                CONFIG_TABLE);
+                cmd.ExecuteNonQuery();
+
                 cmd.CommandText = String.Format("INSERT INTO {0} ({1}, {2}) VALUES ({3}, {4});",
                 CONFIG_TABLE, CONFIG_PROPERTY, CONFIG_VALUE, PARAM_CONFIG_PROPERTY, PARAM_CONFIG_VALUE);
 
                 cmd.Parameters.Add(PARAM_CONFIG_PROPERTY, SqlDbType.NVarChar);
                 cmd.Parameters.Add(PARAM_CONFIG_VALUE, SqlDbType.NVarChar);
-                foreach (String key in this.configProperties.Keys)
+                // a copy, taken under the lock, since other requests may change the cache meanwhile
+                Dictionary<String, String> properties;
+                lock (instance)
+                {
+                    properties = new Dictionary<String, String>(this.configProperties);
+                }
+                foreach (String key in properties.Keys)
                 {
                     cmd.Parameters[PARAM_CONFIG_PROPERTY].Value = key;
-                    if(this.configProperties[key] == null)
+                    if(properties[key] == null)
                     {
                         cmd.Parameters[PARAM_CONFIG_VALUE].Value = "";
                     }
                     else
                     {
-                        cmd.Parameters[PARAM_CONFIG_VALUE].Value = this.configProperties[key];
+                        cmd.Parameters[PARAM_CONFIG_VALUE].Value = properties[key];
                     }
                     cmd.ExecuteNonQuery();
                 }
 
+                transaction.Commit();
                 conn.Close();
             }
         }
@@ -194,13 +206,16 @@ namespace obviLor.Controllers.Managers
         /// </summary>
         public void SetProperty(String property, String value)
         {
-            if (!configProperties.ContainsKey(property))
+            lock (instance)
             {
-                configProperties.Add(property, value);
-            }
-            else
-            {
-                configProperties[property] = value;
+                if (!configProperties.ContainsKey(property))
+                {
+                    configProperties.Add(property, value);
+                }
+                else
+                {
+                    configProperties[property] = value;
+                }
             }
         }
 
@@ -209,16 +224,22 @@ namespace obviLor.Controllers.Managers
         /// </summary>
         public String GetProperty(String property)
         {
-            if (configProperties == null) LoadConfigProperties();
+            lock (instance)
+            {
+                if (configProperties == null) LoadConfigProperties();
 
-            return configProperties.ContainsKey(property) ? configProperties[property] : null;
+                return configProperties.ContainsKey(property) ? configProperties[property] : null;
+            }
         }
 
         public void RemoveProperty(String property)
         {
-            if (configProperties.ContainsKey(property))
+            lock (instance)
             {
-                configProperties.Remove(property);
+                if (configProperties.ContainsKey(property))
+                {
+                    configProperties.Remove(property);
+                }
             }
         }
         /// <summary>

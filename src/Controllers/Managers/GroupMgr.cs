@@ -70,7 +70,10 @@ namespace obviLor.Controllers.Managers
                 else
                 {
                     GroupModel childRead = getGroup(child.Id, conn);
-                    if (childRead.ChildGroups != null)
+                    // In directory mode getGroup loads no child groups, so the stored nesting is read here.
+                    if (childRead != null && ConfigManager.Instance.UseAD)
+                        populateGroup(childRead, conn);
+                    if (childRead?.ChildGroups != null)
                     {
                         this.recursiveGroupCheck(childRead, model.Id, model.Name + "/");
                     }
@@ -291,7 +294,7 @@ namespace obviLor.Controllers.Managers
         }
 
         /// <summary>
-        /// Pages in name order. startIndex is compared directly with ROW_NUMBER, which starts at 1.
+        /// Pages in name order: the rows after startIndex, as ROW_NUMBER starts at 1.
         /// PageNum is startIndex / pageSize in integer division, e.g. 20 / 10 = 2, and a pageSize
         /// of 0 throws DivideByZeroException.
         /// </summary>
@@ -326,7 +329,7 @@ namespace obviLor.Controllers.Managers
                 cmd = conn.CreateCommand();
                 // startIndex and apply are ints, so they are formatted into the SQL text rather
                 // than passed as parameters.
-                cmd.CommandText = String.Format("SELECT * FROM (SELECT ROW_NUMBER() OVER (ORDER BY {0}) AS RowNum, * FROM {1}) AS RowConstrainedResult WHERE RowNum >= {2} AND RowNum < {3} ORDER BY RowNum;", 
+                cmd.CommandText = String.Format("SELECT * FROM (SELECT ROW_NUMBER() OVER (ORDER BY {0}) AS RowNum, * FROM {1}) AS RowConstrainedResult WHERE RowNum > {2} AND RowNum < {3} ORDER BY RowNum;", 
                     NAME,
                     GROUPS_TABLE, 
                     startIndex, 
@@ -447,14 +450,21 @@ namespace obviLor.Controllers.Managers
             {
                 using (GroupPrincipal group = GroupPrincipal.FindByIdentity(context, IdentityType.Sid, grp.Id))
                 {
-                    PrincipalSearchResult<Principal> members = group.GetMembers(true);
-                    foreach (Principal par in members)
-                    {                        
-                        users.Add(new UserReturnModel
+                    // A group the directory doesn't know has no members there.
+                    if (group != null)
+                    {
+                        using (PrincipalSearchResult<Principal> members = group.GetMembers(true))
                         {
-                            Username = par.SamAccountName,
-                            Id = par.Sid.ToString()
-                        });
+                            foreach (Principal par in members)
+                            {
+                                users.Add(new UserReturnModel
+                                {
+                                    Username = par.SamAccountName,
+                                    Id = par.Sid.ToString()
+                                });
+                                par.Dispose();
+                            }
+                        }
                     }
                 }
             }

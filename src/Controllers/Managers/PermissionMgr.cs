@@ -96,9 +96,9 @@ namespace obviLor.Controllers.Managers
                     }
                     catch (ArgumentException)
                     {
-                        // This returns false for the whole check, so grants after this one are not
-                        // examined.
-                        return false; //the group doesn't exist
+                        // The directory has no such group: this grant matches no one, and the grants
+                        // after it are still examined.
+                        continue; //the group doesn't exist
                     }
 
                     //recursively goes through the group tree

@@ -255,7 +255,7 @@ namespace obviLor.Controllers.Managers
                     $"({PATH},{NAME},{CREATED},{MODIFIED},{OWNER_ID},{MODIFIED_BY},{IS_DIRECTORY},{HAS_LOCAL_REFS})" +
                     "VALUES" +
                     $"({PARAM_POD_PATH},{PARAM_POD_NAME},{PARAM_POD_CREATED},{PARAM_POD_MODIFIED},{PARAM_POD_OWNER_ID},{PARAM_POD_MODIFIED_BY},{PARAM_IS_DIRECTORY},{PARAM_HAS_LOCAL_REFS});" +
-                    $"SELECT * FROM {PODS_TABLE} WHERE + {POD_ID} = (SELECT MAX({POD_ID}) FROM {PODS_TABLE});";
+                    $"SELECT * FROM {PODS_TABLE} WHERE + {POD_ID} = SCOPE_IDENTITY();";
                 SetParam(cmd, PARAM_POD_PATH, System.Data.SqlDbType.NVarChar, pod.Path);
                 SetParam(cmd, PARAM_POD_NAME, System.Data.SqlDbType.NVarChar, pod.Name);
                 SetParam(cmd, PARAM_POD_CREATED, System.Data.SqlDbType.DateTime, DateTime.Now);
@@ -450,28 +450,33 @@ namespace obviLor.Controllers.Managers
         /// </summary>
         public async Task processPodFile(int id, bool purify = false)
         {
-            // Only the header row is loaded. The file's variables and data sources are filled in
-            // later by addBodyItems.
-            PodFile p = getPodFile(id, deep: false, purify: purify);
+            try
+            {
+                // Only the header row is loaded. The file's variables and data sources are filled in
+                // later by addBodyItems.
+                PodFile p = getPodFile(id, deep: false, purify: purify);
 
-            // The file is found under the upload folder, using the stored Path and Name.
-            string podFileName = HttpContext.Current.Server.MapPath(AppUtil.composeFilePath(AppConstants.PodUploadDir, p.Path, p.Name));
-            WindwardArrow.net.windward.arrow.datasource.udt.RdlxFile rdlxFile = new WindwardArrow.net.windward.arrow.datasource.udt.RdlxFile(new Kailua.net.windward.utils.FileUtils.ConnectInfo(podFileName));
+                // The file is found under the upload folder, using the stored Path and Name.
+                string podFileName = HttpContext.Current.Server.MapPath(AppUtil.composeFilePath(AppConstants.PodUploadDir, p.Path, p.Name));
+                WindwardArrow.net.windward.arrow.datasource.udt.RdlxFile rdlxFile = new WindwardArrow.net.windward.arrow.datasource.udt.RdlxFile(new Kailua.net.windward.utils.FileUtils.ConnectInfo(podFileName));
 
-            //  Mark if this POD contains local references (file://).
-            await MarkHasLocalRefs(id, HasLocalDS(rdlxFile.DataSources));
+                //  Mark if this POD contains local references (file://).
+                await MarkHasLocalRefs(id, HasLocalDS(rdlxFile.DataSources));
 
-            var datasources = rdlxFile.DataSources;
-            addDatasources(id, datasources);
+                var datasources = rdlxFile.DataSources;
+                addDatasources(id, datasources);
 
-            var variables = rdlxFile.Parameters;
-            addVariables(id, variables);
+                var variables = rdlxFile.Parameters;
+                addVariables(id, variables);
 
-            var bodyItems = rdlxFile.BodyItems;
-            addBodyItems(id, p, bodyItems);
-
-            setPodFilesProcessing(id, false);
-
+                var bodyItems = rdlxFile.BodyItems;
+                addBodyItems(id, p, bodyItems);
+            }
+            finally
+            {
+                // the processing mark is cleared also when processing fails
+                setPodFilesProcessing(id, false);
+            }
         }
 
         private bool HasLocalDS(IEnumerable<WindwardArrow.net.windward.arrow.datasource.udt.UdtDataSource> datasources)
@@ -640,7 +645,7 @@ namespace obviLor.Controllers.Managers
                 getDatasources(conn, p);
 
                 SqlCommand cmd = conn.CreateCommand();
-                cmd.CommandText = $"INSERT INTO {BODY_ITEMS_TABLE} ({BODY_ITEM_NAME}, {BODY_ITEM_TYPE}, {BODY_ITEM_PARENT}, {BODY_ITEM_GUID}) VALUES ({PARAM_BODY_ITEM_NAME}, {PARAM_BODY_ITEM_TYPE}, {PARAM_BODY_ITEM_PARENT}, {PARAM_BODY_ITEM_GUID}); SELECT * FROM {BODY_ITEMS_TABLE} WHERE {BODY_ITEM_ID} = (SELECT MAX({BODY_ITEM_ID}) FROM {BODY_ITEMS_TABLE});";
+                cmd.CommandText = $"INSERT INTO {BODY_ITEMS_TABLE} ({BODY_ITEM_NAME}, {BODY_ITEM_TYPE}, {BODY_ITEM_PARENT}, {BODY_ITEM_GUID}) VALUES ({PARAM_BODY_ITEM_NAME}, {PARAM_BODY_ITEM_TYPE}, {PARAM_BODY_ITEM_PARENT}, {PARAM_BODY_ITEM_GUID}); SELECT * FROM {BODY_ITEMS_TABLE} WHERE {BODY_ITEM_ID} = SCOPE_IDENTITY();";
                 cmd.Parameters.Add(PARAM_BODY_ITEM_NAME, System.Data.SqlDbType.NVarChar);
                 cmd.Parameters.Add(PARAM_BODY_ITEM_TYPE, System.Data.SqlDbType.NVarChar);
                 cmd.Parameters.Add(PARAM_BODY_ITEM_PARENT, System.Data.SqlDbType.Int);
@@ -662,7 +667,7 @@ namespace obviLor.Controllers.Managers
                     cmd.Parameters[PARAM_BODY_ITEM_GUID].Value = bodyItem.UdtGuid;
 
                     SqlDataReader dr = null;
-                    // The insert and the read-back of the highest Id run under one lock on the
+                    // The insert and the read-back of its new Id run under one lock on the
                     // singleton, so two such batches started by this process don't interleave.
                     lock (Instance)
                     {
@@ -673,6 +678,7 @@ namespace obviLor.Controllers.Managers
                         catch (Exception e)
                         {
                             string msg = e.ToString();
+                            throw;
                         }
                     }
                     dr.Read();
@@ -740,13 +746,16 @@ namespace obviLor.Controllers.Managers
         /// </summary>
         public bool checkPodFile(int podFileId)
         {
-            if (processingPodFiles.Contains(podFileId))
+            lock (processingPodFiles)
             {
-                return false;
-            }
-            else
-            {
-                return true;
+                if (processingPodFiles.Contains(podFileId))
+                {
+                    return false;
+                }
+                else
+                {
+                    return true;
+                }
             }
         }
 
@@ -924,9 +933,9 @@ namespace obviLor.Controllers.Managers
                 rdr.Close();
 
                 cmd = conn.CreateCommand();
-                // ROW_NUMBER starts at 1. The same ordering must stay in both the numbering and
+                // ROW_NUMBER starts at 1, so the page is the rows after startIndex. The same ordering must stay in both the numbering and
                 // any other query that pages this data, or pages will overlap or skip.
-                cmd.CommandText = $"SELECT * FROM (SELECT ROW_NUMBER() OVER (ORDER BY {IS_DIRECTORY} DESC, {NAME}) AS RowNum, * FROM {PODS_TABLE} WHERE {PATH}={PARAM_POD_PATH}) AS RowConstrainedResult WHERE RowNum >= @RowStart AND RowNum < @RowEnd ORDER BY RowNum;";
+                cmd.CommandText = $"SELECT * FROM (SELECT ROW_NUMBER() OVER (ORDER BY {IS_DIRECTORY} DESC, {NAME}) AS RowNum, * FROM {PODS_TABLE} WHERE {PATH}={PARAM_POD_PATH}) AS RowConstrainedResult WHERE RowNum > @RowStart AND RowNum < @RowEnd ORDER BY RowNum;";
                 cmd.Parameters.Add(PARAM_POD_PATH, System.Data.SqlDbType.NVarChar);
                 cmd.Parameters[PARAM_POD_PATH].Value = path;
                 cmd.Parameters.Add("@RowStart", System.Data.SqlDbType.Int);
@@ -982,6 +991,7 @@ namespace obviLor.Controllers.Managers
 
                 if (!rdr.HasRows)
                 {
+                    rdr.Close();
                     return null;
                 }
 
@@ -1399,15 +1409,18 @@ namespace obviLor.Controllers.Managers
         /// </summary>
         public void setPodFilesProcessing(int id, bool isProcessing)
         {
-            if (isProcessing)
+            lock (processingPodFiles)
             {
-                processingPodFiles.Add(id);
-            }
-            else
-            {
-                if (processingPodFiles.Contains(id))
+                if (isProcessing)
                 {
-                    processingPodFiles.Remove(id);
+                    processingPodFiles.Add(id);
+                }
+                else
+                {
+                    if (processingPodFiles.Contains(id))
+                    {
+                        processingPodFiles.Remove(id);
+                    }
                 }
             }
         }

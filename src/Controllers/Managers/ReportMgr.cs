@@ -392,10 +392,10 @@ namespace obviLor.Controllers.Managers
                 pagedResult.PageNum = startIndex/pageSize;
                 reader.Close();
                 
-                // ROW_NUMBER starts at 1, and the window keeps RowNum from startIndex through
+                // ROW_NUMBER starts at 1, and the window keeps RowNum after startIndex through
                 // startIndex + pageSize. For example, startIndex 0 and pageSize 10 gives rows 1 to
-                // 10, newest first.
-                getReportsCmd.CommandText = String.Format( "SELECT * FROM (SELECT ROW_NUMBER() OVER (ORDER BY {1} DESC) AS RowNum, * FROM {0}) AS RowConstrainedResult WHERE RowNum >= {2} AND RowNum < {3} ORDER BY RowNum;", RUN_REPORT_TABLE, RUN_REPORT_TIMESTAMP, startIndex, endIndex );
+                // 10, newest first, and startIndex 10 rows 11 to 20.
+                getReportsCmd.CommandText = String.Format( "SELECT * FROM (SELECT ROW_NUMBER() OVER (ORDER BY {1} DESC) AS RowNum, * FROM {0}) AS RowConstrainedResult WHERE RowNum > {2} AND RowNum < {3} ORDER BY RowNum;", RUN_REPORT_TABLE, RUN_REPORT_TIMESTAMP, startIndex, endIndex );
                 reader = getReportsCmd.ExecuteReader ();
                 while (reader.Read())
                 {

@@ -128,10 +128,10 @@ namespace obviLor.Controllers.Managers
 					builders.Add (CronScheduleBuilder.MonthlyOnDayAndHourAndMinute (monthly.date.date, hour, minute));
 					break;
 				case Monthly.MonthlySelection.day:
-					// build day
+					// build day: the (weekNumValue + 1)th weekday dayValue (1 Sunday to 7 Saturday) of the month
 
-					int day = monthly.day.weekNumValue * 7 + monthly.day.dayValue;
-					builders.Add (CronScheduleBuilder.MonthlyOnDayAndHourAndMinute (day, hour, minute));
+					string day = monthly.day.dayValue + "#" + (monthly.day.weekNumValue + 1);
+					builders.Add (CronScheduleBuilder.CronSchedule ("0 " + minute + " " + hour + " ? * " + day));
 					break;
 			}
 		}

@@ -110,7 +110,15 @@ namespace obviLor.Controllers.Managers
 			}
 			catch (Exception ex) 
 			{
-				deleteScheduledReport (sr.Id);
+				try
+				{
+					deleteScheduledReport (sr.Id);
+				}
+				catch (Exception)
+				{
+					// the schedule can't be rebuilt to find its jobs, so none was made: only the row goes
+					deleteScheduledReportDb (sr.Id);
+				}
 				throw ex;
 			}
 
@@ -128,7 +136,7 @@ namespace obviLor.Controllers.Managers
 
 				SqlCommand cmd= conn.CreateCommand ();
 				cmd.CommandText = string.Format("INSERT INTO {0} ({1}, {2}, {3}, {4}) VALUES ({5}, {6}, {7}, {8}); " +
-					"SELECT * FROM {0} WHERE + {9} = (SELECT MAX({9}) FROM {0});",
+					"SELECT * FROM {0} WHERE + {9} = SCOPE_IDENTITY();",
 					SCHEDULED_REPORT_TABLE, 
 					SCHEDULED_REPORT_OPTIONS,  SCHEDULED_REPORT_OWNER,  SCHEDULED_REPORT_NAME, 	SCHEDULED_REPORT_TEMPLATE_ID, 
 					PARAM_SCHEDULED_REPORT_OPTIONS, PARAM_SCHEDULED_REPORT_OWNER, PARAM_SCHEDULED_REPORT_NAME, 	PARAM_SCHEDULED_REPORT_TEMPLATE_ID, 
@@ -203,12 +211,20 @@ namespace obviLor.Controllers.Managers
 				// save new options to database
 				newReport = updateScheduledReportDb (id, options);
 
-				string username = HttpContext.Current.User.Identity.Name;
+				// the jobs stay in the owner's group, where deleteScheduledReport finds them
+				string username = oldReport.Owner;
 				string storageBasePath = HttpContext.Current.Server.MapPath(AppConstants.TemplateUploadDir);
 
 				JobDataMap jobData = CreateJobDataMap (options, username, storageBasePath);
 
 				IList<CronScheduleBuilder> builders = new ReportTrigger (options).buildCronScheduleBuilders (options.Schedule);
+
+				// delete every original job and trigger, also those the new schedule has no counterpart for
+				int oldJobs = new ReportTrigger (oldReport.Options).buildCronScheduleBuilders (oldReport.Options.Schedule).Count;
+				for (int oldId = 0; oldId < oldJobs; ++oldId)
+				{
+					scheduler.DeleteJob (new JobKey (oldReport.Id + "." + oldId, username)).GetAwaiter().GetResult();
+				}
 
 				int triggerId = 0;
 				foreach(CronScheduleBuilder builder in builders)
@@ -245,8 +261,12 @@ namespace obviLor.Controllers.Managers
 				conn.Open ();
 
 				SqlCommand cmd= conn.CreateCommand ();
-				cmd.CommandText = string.Format("UPDATE {0} SET {1}={3} WHERE {2}={4};",
-					SCHEDULED_REPORT_TABLE, SCHEDULED_REPORT_OPTIONS, SCHEDULED_REPORT_ID, PARAM_SCHEDULED_REPORT_OPTIONS, PARAM_SCHEDULED_REPORT_ID);
+				cmd.CommandText = string.Format("UPDATE {0} SET {1}={3}, {5}={6} WHERE {2}={4};",
+					SCHEDULED_REPORT_TABLE, SCHEDULED_REPORT_OPTIONS, SCHEDULED_REPORT_ID, PARAM_SCHEDULED_REPORT_OPTIONS, PARAM_SCHEDULED_REPORT_ID,
+					SCHEDULED_REPORT_NAME, PARAM_SCHEDULED_REPORT_NAME);
+
+				cmd.Parameters.Add(PARAM_SCHEDULED_REPORT_NAME, SqlDbType.NVarChar);
+				cmd.Parameters[PARAM_SCHEDULED_REPORT_NAME].Value = options.Schedule.name;
 
 				cmd.Parameters.Add(PARAM_SCHEDULED_REPORT_OPTIONS, SqlDbType.NVarChar);
 				cmd.Parameters[PARAM_SCHEDULED_REPORT_OPTIONS].Value = AppUtil.SerializeToJson<ScheduledReportOptions> (options);;
@@ -320,7 +340,7 @@ namespace obviLor.Controllers.Managers
 				cmd.CommandText = string.Format ("SELECT * FROM " +
 					"(SELECT ROW_NUMBER() OVER (ORDER BY {1}) AS RowNum, * FROM " +
 					"{0}) AS RowConstrainedResult " +
-					"WHERE RowNum >= {2} AND RowNum < {3} " +
+					"WHERE RowNum > {2} AND RowNum < {3} " +
 					"ORDER BY RowNum;", SCHEDULED_REPORT_TABLE, SCHEDULED_REPORT_NAME, startIndex, until);
 				
 				rdr = cmd.ExecuteReader ();

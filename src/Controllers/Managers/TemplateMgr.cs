@@ -209,7 +209,7 @@ namespace obviLor.Controllers.Managers
                         + $"({PATH},{NAME},{CREATED},{MODIFIED},{OWNER_ID},{MODIFIED_BY},{IS_DIRECTORY},{HAS_LOCAL_REFS})"
                         + "VALUES"
                         + $"({PARAM_TEMPLATE_PATH},{PARAM_TEMPLATE_NAME},{PARAM_CREATED},{PARAM_MODIFIED},{PARAM_TEMPLATE_OWNER_ID},{PARAM_TEMPLATE_MODIFIED_BY},{PARAM_IS_DIRECTORY},{PARAM_HAS_LOCAL_REFS});"
-                        + $"SELECT * FROM {TEMPLATES_TABLE} WHERE {TEMPLATE_ID} = (SELECT MAX({TEMPLATE_ID}) FROM {TEMPLATES_TABLE});";
+                        + $"SELECT * FROM {TEMPLATES_TABLE} WHERE {TEMPLATE_ID} = SCOPE_IDENTITY();";
 
                 string userName = HttpContext.Current.User.Identity.Name;
                 cmd.Parameters.Add(PARAM_TEMPLATE_PATH, SqlDbType.NVarChar);
@@ -246,7 +246,7 @@ namespace obviLor.Controllers.Managers
                 }
 
                 // The lock is held only while ExecuteReader runs, which covers the insert and the
-                // MAX(Id) read-back. The reader is consumed after the lock is released.
+                // read-back of the id it made. The reader is consumed after the lock is released.
                 lock (Instance)
                 {
                     rdr = cmd.ExecuteReader();
@@ -548,7 +548,7 @@ namespace obviLor.Controllers.Managers
                         $"(SELECT ROW_NUMBER() OVER (ORDER BY {IS_DIRECTORY} DESC, {NAME}) AS RowNum, * " +
                         $"FROM {TEMPLATES_TABLE} " +
                         $"WHERE {PATH}={PARAM_TEMPLATE_PATH}) AS RowConstrainedResult " +
-                        $"WHERE RowNum >= {startIndex} AND RowNum < {endIndex} ORDER BY RowNum;";
+                        $"WHERE RowNum > {startIndex} AND RowNum < {endIndex} ORDER BY RowNum;";
                 cmd.Parameters.Add(PARAM_TEMPLATE_PATH, SqlDbType.NVarChar);
                 cmd.Parameters[PARAM_TEMPLATE_PATH].Value = path;
                 rdr = cmd.ExecuteReader();
@@ -617,11 +617,11 @@ namespace obviLor.Controllers.Managers
             cmd.Parameters.Add(PARAM_TEMPLATE_ID, SqlDbType.Int);
             cmd.Parameters[PARAM_TEMPLATE_ID].Value = id;
             SqlDataReader rdr = cmd.ExecuteReader();
-            // The null return for an unknown id leaves the reader open until the caller closes the
-            // connection.
+            // An unknown id closes the reader and returns null.
             rdr.Read();
             if (!rdr.HasRows)
             {
+                rdr.Close();
                 return null;
             }
             Template template = readTemplate(rdr);
@@ -925,41 +925,46 @@ namespace obviLor.Controllers.Managers
 
         public async Task processTemplate(int id)
         {
-            Template t = getTemplate(id, false, false);
-            // The uploaded file is found from the template's path and name under the upload
-            // folder, so it must be saved before processing starts.
-            string templateFileName = HttpContext.Current.Server.MapPath(AppUtil.composeFilePath(AppConstants.TemplateUploadDir, t.Path, t.Name));
-            FileInfo fi = new FileInfo(templateFileName);
-            using (FileStream templateFile = fi.Open(FileMode.Open))
+            try
             {
-                TemplateMetrics metrics = net.windward.api.csharp.Report.GetMetrics(templateFile);
-                bool hasLocalImports = HasLocalImports(metrics.Tags);
-                bool hasLocalDS = HasLocalDS(metrics.TemplateDatasources);
-                // The local-references flag is set true if either check finds a local import or a
-                // local data source. HasLocalImports always returns false.
-                await MarkHasLocalRefs(id, hasLocalImports || hasLocalDS);
-                List<string> podGuids = metrics.PodGuids;
-                // Pod GUIDs are added on top of what is already stored. ClearTemplateMetadata must
-                // run first, or re-processing a template duplicates its rows.
-                addPodGuids(id, podGuids);
-                if (metrics.AutoTagData != null)
+                Template t = getTemplate(id, false, false);
+                // The uploaded file is found from the template's path and name under the upload
+                // folder, so it must be saved before processing starts.
+                string templateFileName = HttpContext.Current.Server.MapPath(AppUtil.composeFilePath(AppConstants.TemplateUploadDir, t.Path, t.Name));
+                FileInfo fi = new FileInfo(templateFileName);
+                using (FileStream templateFile = fi.Open(FileMode.Open))
                 {
-                    bool updateProfile = false;
-                    DocGlobal docGlobal = DocumentDataBuffer.LoadProfiles(metrics.AutoTagData, t.Name, ref updateProfile,
-                        delegate (string filename, DataSourceProfile profile, Exception ex, WindwardArrow.net.windward.arrow.interfaces.IDocumentInfo docinfo)
-                        {
-                            return profile;
-                        },
-                        null,
-                        null);
-                    TemplateVar[] templateVars = docGlobal.TemplateVars;
-                    addTemplateVariables(id, templateVars);
-                    addDatasources(id, docGlobal);
+                    TemplateMetrics metrics = net.windward.api.csharp.Report.GetMetrics(templateFile);
+                    bool hasLocalImports = HasLocalImports(metrics.Tags);
+                    bool hasLocalDS = HasLocalDS(metrics.TemplateDatasources);
+                    // The local-references flag is set true if either check finds a local import or a
+                    // local data source. HasLocalImports always returns false.
+                    await MarkHasLocalRefs(id, hasLocalImports || hasLocalDS);
+                    List<string> podGuids = metrics.PodGuids;
+                    // Pod GUIDs are added on top of what is already stored. ClearTemplateMetadata must
+                    // run first, or re-processing a template duplicates its rows.
+                    addPodGuids(id, podGuids);
+                    if (metrics.AutoTagData != null)
+                    {
+                        bool updateProfile = false;
+                        DocGlobal docGlobal = DocumentDataBuffer.LoadProfiles(metrics.AutoTagData, t.Name, ref updateProfile,
+                            delegate (string filename, DataSourceProfile profile, Exception ex, WindwardArrow.net.windward.arrow.interfaces.IDocumentInfo docinfo)
+                            {
+                                return profile;
+                            },
+                            null,
+                            null);
+                        TemplateVar[] templateVars = docGlobal.TemplateVars;
+                        addTemplateVariables(id, templateVars);
+                        addDatasources(id, docGlobal);
+                    }
                 }
             }
-            // The processing mark is cleared only if everything above succeeds. If an exception is
-            // thrown, the id stays in processingTemplates.
-            setTemplateProcessing(id, false);
+            finally
+            {
+                // the processing mark is cleared also when processing fails
+                setTemplateProcessing(id, false);
+            }
         }
 
 
@@ -1154,13 +1159,16 @@ namespace obviLor.Controllers.Managers
         {
             // Returns true when the template is free to process. A template that is being
             // processed returns false.
-            if (processingTemplates.Contains(id))
+            lock (processingTemplates)
             {
-                return false;
-            }
-            else
-            {
-                return true;
+                if (processingTemplates.Contains(id))
+                {
+                    return false;
+                }
+                else
+                {
+                    return true;
+                }
             }
         }
 
@@ -1171,17 +1179,20 @@ namespace obviLor.Controllers.Managers
         /// <param name="isProcessing">true if processing, false if not</param>
         public void setTemplateProcessing(int id, bool isProcessing)
         {
-            if (isProcessing)
+            lock (processingTemplates)
             {
-                processingTemplates.Add(id);
-            }
-            else
-            {
-                // Removing an id that is not in the set has no effect, so the Contains check only
-                // skips a no-op.
-                if (processingTemplates.Contains(id))
+                if (isProcessing)
                 {
-                    processingTemplates.Remove(id);
+                    processingTemplates.Add(id);
+                }
+                else
+                {
+                    // Removing an id that is not in the set has no effect, so the Contains check only
+                    // skips a no-op.
+                    if (processingTemplates.Contains(id))
+                    {
+                        processingTemplates.Remove(id);
+                    }
                 }
             }
         }

@@ -1,5 +1,7 @@
 using System.Data.SqlClient;
 using log4net;
+using Microsoft.AspNet.Identity;
+using Microsoft.AspNet.Identity.EntityFramework;
 using obviLor.Models;
 
 namespace obviLor.Controllers.Managers
@@ -31,9 +33,16 @@ namespace obviLor.Controllers.Managers
         //-------------------------------
         // Public Methods
         //-------------------------------
+        /// <summary>
+        /// Whether a local account has this user name and password.
+        /// </summary>
         public bool login(string userName, string password)
         {
-            return true;
+            using (var manager = new ApplicationUserManager(new UserStore<ApplicationUser>(new ApplicationDbContext())))
+            {
+                ApplicationUser user = manager.FindByName(userName);
+                return user != null && manager.CheckPassword(user, password);
+            }
         }
 
         public void logout()
@@ -72,17 +81,19 @@ namespace obviLor.Controllers.Managers
             cmd.Parameters[PARAM_ID].Value = id;
 
             // Only the first row is read; Id is the key column, so at most one is expected.
-            var rdr = cmd.ExecuteReader();
-
-            UserReturnModel item = null;
-            if (rdr.Read())
+            using (cmd)
+            using (var rdr = cmd.ExecuteReader())
             {
-                item = readUser(rdr);
+                UserReturnModel item = null;
+                if (rdr.Read())
+                {
+                    item = readUser(rdr);
+                }
+                // The reader is closed also when Read or readUser throws, so the caller's
+                // connection is free again.
+                rdr.Close();
+                return item;
             }
-            // The reader is closed on the normal path only, so an exception from Read or readUser
-            // leaves it open on the caller's connection.
-            rdr.Close();
-            return item;
         }
 
         /// <summary>

@@ -32,6 +32,16 @@ namespace Microsoft.AspNet.Identity
             return manager.FindByIdAsync(userId).GetAwaiter().GetResult();
         }
 
+        public static TUser FindByName<TUser>(this UserManager<TUser> manager, string userName) where TUser : IdentityUser
+        {
+            return manager.FindByNameAsync(userName).GetAwaiter().GetResult();
+        }
+
+        public static bool CheckPassword<TUser>(this UserManager<TUser> manager, TUser user, string password) where TUser : IdentityUser
+        {
+            return manager.CheckPasswordAsync(user, password).GetAwaiter().GetResult();
+        }
+
         public static IList<string> GetRoles<TUser>(this UserManager<TUser> manager, string userId) where TUser : IdentityUser
         {
             return manager.GetRolesAsync(userId).GetAwaiter().GetResult();
