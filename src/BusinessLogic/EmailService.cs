@@ -146,6 +146,8 @@ namespace obviLor.BusinessLogic
                 // The dictionary value is the name shown to the recipient, which lets it differ
                 // from the name on disk.
                 disposition.FileName = attachmentFiles[key];
+                // Mono's mail writer names the attachment by its Name, so that takes the same name.
+                attach.Name = attachmentFiles[key];
 
                 retVal.Add(attach);
             }
