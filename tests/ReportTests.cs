@@ -165,6 +165,9 @@ namespace obviLor.Tests
                 Schedule = new { name = "every second", time = "23:00", ModeValue = "advanced", advanced = new { cron = "* * * * * ?" } },
             });
             var updated = stack.Admin.Get($"api/getReportSchedule/{sid}");
+            // an update whose schedule can't be read is refused and changes nothing
+            stack.Admin.Post($"api/updateReportSchedule/{sid}", new { TemplateId = id, OutputFormat = "pdf", variables = Variables("X", "South"), Schedule = new { name = "broken", time = "23:00", ModeValue = "advanced", advanced = new { cron = "not a cron" } } }, HttpStatusCode.InternalServerError);
+            Assert.Equal(updated.ToString(), stack.Admin.Get($"api/getReportSchedule/{sid}").ToString());
             Assert.Equal(3, (int)updated["Options"]["Schedule"]["ModeValue"]);
             Assert.Equal("every second", (string)updated["Name"]);
             JToken fired = null;

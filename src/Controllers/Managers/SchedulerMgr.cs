@@ -208,9 +208,6 @@ namespace obviLor.Controllers.Managers
 
 			if (oldReport != null) 
 			{
-				// save new options to database
-				newReport = updateScheduledReportDb (id, options);
-
 				// the jobs stay in the owner's group, where deleteScheduledReport finds them
 				string username = oldReport.Owner;
 				string storageBasePath = HttpContext.Current.Server.MapPath(AppConstants.TemplateUploadDir);
@@ -218,6 +215,9 @@ namespace obviLor.Controllers.Managers
 				JobDataMap jobData = CreateJobDataMap (options, username, storageBasePath);
 
 				IList<CronScheduleBuilder> builders = new ReportTrigger (options).buildCronScheduleBuilders (options.Schedule);
+
+				// save new options to database, once they are known to make a schedule
+				newReport = updateScheduledReportDb (id, options);
 
 				// delete every original job and trigger, also those the new schedule has no counterpart for
 				int oldJobs = new ReportTrigger (oldReport.Options).buildCronScheduleBuilders (oldReport.Options.Schedule).Count;
