@@ -1,6 +1,7 @@
 // Stand-in for the report engine's data-source drivers (IReportDataSource and the ADO, XML, JSON, OData and
 // Salesforce implementations, datasets). The real drivers are proprietary and not used: these open and read the data
 // when the report's ProcessData runs, so bad data or an unreachable source fails the run.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -64,11 +65,16 @@ namespace net.windward.datasource
         public IDictionary<string, object> Map { get; set; }
         public DataSourceDatasets Datasource { get; } = new DataSourceDatasets();
 
+        /// <summary>What the driver keeps open for the report (its streams, its connection) until Close.</summary>
+        protected readonly List<IDisposable> Held = new List<IDisposable>();
+
         internal abstract void Open();
 
-        /// <summary>The ADO, OData and Salesforce drivers keep no connection past Open; the streams of the others go here.</summary>
-        public virtual void Close()
+        public void Close()
         {
+            foreach (var held in Held)
+                held?.Dispose();
+            Held.Clear();
         }
     }
 }
@@ -88,7 +94,7 @@ namespace net.windward.datasource.ado
 
         internal override void Open()
         {
-            DataLoader.Connect(providerClassName, connectionString).Dispose();
+            Held.Add(DataLoader.Connect(providerClassName, connectionString));
         }
     }
 }
@@ -106,17 +112,13 @@ namespace net.windward.csharp.xml
         {
             this.data = data;
             this.schema = schema;
+            Held.Add(data);
+            Held.Add(schema);
         }
 
         internal override void Open()
         {
             DataLoader.ReadXml(data, schema);
-        }
-
-        public override void Close()
-        {
-            data?.Dispose();
-            schema?.Dispose();
         }
     }
 }
@@ -137,6 +139,7 @@ namespace WindwardReportsDrivers.net.windward.datasource
         public JsonDataSourceImpl(Stream data)
         {
             this.data = data;
+            Held.Add(data);
         }
 
         /// <param name="connectionString">"Url=..;Domain=..;Username=..;Password=..;"</param>
@@ -148,11 +151,6 @@ namespace WindwardReportsDrivers.net.windward.datasource
         internal override void Open()
         {
             DataLoader.ReadJson(data ?? new MemoryStream(DataLoader.Download(connection)));
-        }
-
-        public override void Close()
-        {
-            data?.Dispose();
         }
     }
 
