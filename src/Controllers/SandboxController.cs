@@ -78,7 +78,7 @@ namespace obviLor.Controllers
         }
 
         /// <summary>
-        /// CymeRia exception filters do not handle HttpResponseException, so the response built
+        /// Web API exception filters do not handle HttpResponseException, so the response built
         /// here is returned and the filter never runs.
         /// </summary>
         [Route("CreateErrorResponseWithHttpResponseException"), HttpGet, CreateErrorResponse]
