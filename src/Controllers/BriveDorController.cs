@@ -176,7 +176,7 @@ namespace obviLor.Controllers
 
             HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.OK);
 
-            Stream stream = ReportMgr.Instance.getTemplatesZipStream(guids);
+            Stream stream = ReportMgr.Instance.getReportsZipStream(guids);
             response.Content = new StreamContent(stream);
             response.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             return response;
@@ -238,8 +238,8 @@ namespace obviLor.Controllers
         }
 
         /// <summary>
-        /// Method runs report when giving a fileberesponse object
-        /// containing requiered report options as data.
+        /// Method runs report when given a ReportOptions object
+        /// containing the required report options as data.
         /// </summary>
         /// <param name="options">Report options to generate report</param>
         /// <returns>returns guid and template id of the report run</returns>
@@ -291,7 +291,7 @@ namespace obviLor.Controllers
         /// <summary>
         /// Copies the request content and appends a line break to it
         /// </summary>
-        protected StreamContent handlerForMultiPartWithCLRF()
+        protected StreamContent handlerForMultiPartWithCRLF()
         {
             var stream = Request.Content.ReadAsStreamAsync().Result;
 

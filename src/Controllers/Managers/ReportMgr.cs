@@ -48,7 +48,7 @@ namespace obviLor.Controllers.Managers
         private const String TEMPLATES_PERMISSIONS_TABLE = "TemplatePermissions";
         private const String ID = "ID";
         private const String PARAM_ID = "@ID";
-        private const String TEMPLATE_PERM_ID = "TemplateId"; // ForEignKey Constant
+        private const String TEMPLATE_PERM_ID = "TemplateId"; // foreign key constant
         private const String PARAM_TEMPLATE_PERM_ID = "@TemplateId";
         private const String USER_ID = "UserId";
         private const String PARAM_USER_ID = "@UserId";
@@ -466,18 +466,16 @@ namespace obviLor.Controllers.Managers
                     deleteReportCommand.Parameters.Add( PARAM_TEMPLATE_ID, SqlDbType.NVarChar );
                     deleteReportCommand.Parameters[PARAM_TEMPLATE_ID].Value = report.TemplateId;
                     reader = deleteReportCommand.ExecuteReader();
-                    bool templateExists = false;
+                    bool templateGone = false;
                     while (reader.Read())
                     {
-                        // Despite its name, templateExists is true only when no Templates row has
-                        // this Id. Permissions are removed only when the template row is gone and
-                        // it has no runs left.
-                        templateExists = (int)reader["Rows"] == 0;
+                        // No Templates row has this Id any more.
+                        templateGone = (int)reader["Rows"] == 0;
                     }
                     reader.Close();
 
                     // remove permissions if template has no run reports and doesn't exist
-                    if (templateExists && noRuns)
+                    if (templateGone && noRuns)
                     {
                         deleteReportCommand = conn.CreateCommand();
                         deleteReportCommand.CommandText = String.Format( "DELETE FROM {0} WHERE {1}={2};", TEMPLATES_WRAPPED_PERMISSIONS_TABLE, TEMPLATE_PERM_ID, PARAM_TEMPLATE_PERM_ID );
@@ -528,7 +526,7 @@ namespace obviLor.Controllers.Managers
             return report;
         }
 
-        public Stream getTemplatesZipStream(string[] reportGuids)
+        public Stream getReportsZipStream(string[] reportGuids)
         {
             Stream docsZipStream = new MemoryStream();
             using ( System.IO.Compression.ZipArchive archive =
@@ -560,22 +558,22 @@ namespace obviLor.Controllers.Managers
         /// This uses conn while no other reader is open on it. It fills isPrivate and the
         /// permissions with their group or user records.
         /// </summary>
-        private void populateReport(Report t, SqlConnection conn)
+        private void populateReport(Report report, SqlConnection conn)
         {
             SqlCommand command = conn.CreateCommand();
             // find if template is private group-wise for user
-            command.CommandText = String.Format( "SELECT * FROM {0} WHERE {1}={2};", TEMPLATES_WRAPPED_PERMISSIONS_TABLE, TEMPLATE_PERM_ID, t.TemplateId );
+            command.CommandText = String.Format( "SELECT * FROM {0} WHERE {1}={2};", TEMPLATES_WRAPPED_PERMISSIONS_TABLE, TEMPLATE_PERM_ID, report.TemplateId );
             SqlDataReader reader = command.ExecuteReader();
             // Only the first wrapped-permissions row decides isPrivate. With no row, isPrivate
             // keeps its default.
             if (reader.Read())
             {
-                t.isPrivate = (bool)reader[IS_PRIVATE];
+                report.isPrivate = (bool)reader[IS_PRIVATE];
             }
             reader.Close();
 
             // find user permissions
-            command.CommandText = String.Format( "SELECT * FROM {0} WHERE {1}={2};", TEMPLATES_PERMISSIONS_TABLE, TEMPLATE_PERM_ID, t.TemplateId );
+            command.CommandText = String.Format( "SELECT * FROM {0} WHERE {1}={2};", TEMPLATES_PERMISSIONS_TABLE, TEMPLATE_PERM_ID, report.TemplateId );
             reader = command.ExecuteReader();
             List<Permissions> perms = new List<Permissions>();
             while (reader.Read())
@@ -597,7 +595,7 @@ namespace obviLor.Controllers.Managers
                 }
             }
 
-            t.Permissions = perms.ToArray();
+            report.Permissions = perms.ToArray();
         }
 
         private Permissions readPermissions ( SqlConnection conn, SqlDataReader rdr )

@@ -74,11 +74,10 @@ namespace obviLor.Controllers.Managers
 		public ScheduledReport scheduleReport(ScheduledReportOptions options)
 		{
 			string username = HttpContext.Current.User.Identity.Name;
-			string tid = options.TemplateId.ToString ();
 			string storageBasePath = HttpContext.Current.Server.MapPath(AppConstants.TemplateUploadDir);
 
 			// save to database to obtain id
-			ScheduledReport sr = createdScheduledReport (options, username);
+			ScheduledReport sr = createScheduledReport (options, username);
 
 			try
 			{
@@ -126,7 +125,7 @@ namespace obviLor.Controllers.Managers
 		}
 
 
-		protected ScheduledReport createdScheduledReport (ScheduledReportOptions options, string owner)
+		protected ScheduledReport createScheduledReport (ScheduledReportOptions options, string owner)
 		{
 			ScheduledReport sr = null;
 
@@ -143,7 +142,7 @@ namespace obviLor.Controllers.Managers
 					SCHEDULED_REPORT_ID);
 
 				cmd.Parameters.Add(PARAM_SCHEDULED_REPORT_OPTIONS, SqlDbType.NVarChar);
-				cmd.Parameters[PARAM_SCHEDULED_REPORT_OPTIONS].Value = AppUtil.SerializeToJson<ScheduledReportOptions> (options);;
+				cmd.Parameters[PARAM_SCHEDULED_REPORT_OPTIONS].Value = AppUtil.SerializeToJson<ScheduledReportOptions> (options);
 
 				cmd.Parameters.Add(PARAM_SCHEDULED_REPORT_OWNER, SqlDbType.NVarChar);
 				cmd.Parameters[PARAM_SCHEDULED_REPORT_OWNER].Value = owner;
@@ -269,7 +268,7 @@ namespace obviLor.Controllers.Managers
 				cmd.Parameters[PARAM_SCHEDULED_REPORT_NAME].Value = options.Schedule.name;
 
 				cmd.Parameters.Add(PARAM_SCHEDULED_REPORT_OPTIONS, SqlDbType.NVarChar);
-				cmd.Parameters[PARAM_SCHEDULED_REPORT_OPTIONS].Value = AppUtil.SerializeToJson<ScheduledReportOptions> (options);;
+				cmd.Parameters[PARAM_SCHEDULED_REPORT_OPTIONS].Value = AppUtil.SerializeToJson<ScheduledReportOptions> (options);
 
 				cmd.Parameters.Add(PARAM_SCHEDULED_REPORT_ID, SqlDbType.Int);
 				cmd.Parameters[PARAM_SCHEDULED_REPORT_ID].Value = id;
