@@ -20,7 +20,7 @@ namespace obviLor.Controllers.Managers
     {
         #region Member variables
 
-        private static readonly ILog Log = LogManager.GetLogger(typeof(TemplateMgr));
+        private static readonly ILog Log = LogManager.GetLogger(typeof(GroupMgr));
 
         private static HashSet<int> processingTemplates = new HashSet<int>();
 
@@ -47,7 +47,7 @@ namespace obviLor.Controllers.Managers
 
         private const string USER_MEM_TABLE = "UserMembership";
         private const string CHILD_USER_ID = "CHILD_USER_ID";
-        private const string PARAM_USER_GROUP_ID = "@CHILD_USER_ID";
+        private const string PARAM_CHILD_USER_ID = "@CHILD_USER_ID";
         #endregion
 
         #region Member functions
@@ -240,15 +240,15 @@ namespace obviLor.Controllers.Managers
                     cmd.CommandText += String.Format("({0},{1}, {2})", ID,PARENT_ID, CHILD_USER_ID);
                     cmd.CommandText += "VALUES";
                     cmd.CommandText += String.Format("({0}, {1}, {2});",
-                                        PARAM_ID + paramCount, PARAM_PARENT_ID + paramCount, PARAM_USER_GROUP_ID + paramCount);
+                                        PARAM_ID + paramCount, PARAM_PARENT_ID + paramCount, PARAM_CHILD_USER_ID + paramCount);
 
 
                     cmd.Parameters.Add(PARAM_ID + paramCount, SqlDbType.NVarChar);
                     cmd.Parameters[PARAM_ID + paramCount].Value = Guid.NewGuid().ToString();
                     cmd.Parameters.Add(PARAM_PARENT_ID + paramCount, SqlDbType.NVarChar);
                     cmd.Parameters[PARAM_PARENT_ID + paramCount].Value = id;
-                    cmd.Parameters.Add(PARAM_USER_GROUP_ID + paramCount, SqlDbType.NVarChar);
-                    cmd.Parameters[PARAM_USER_GROUP_ID + paramCount].Value = child.Id;
+                    cmd.Parameters.Add(PARAM_CHILD_USER_ID + paramCount, SqlDbType.NVarChar);
+                    cmd.Parameters[PARAM_CHILD_USER_ID + paramCount].Value = child.Id;
                     paramCount++;
                 }
             }
@@ -311,7 +311,7 @@ namespace obviLor.Controllers.Managers
             {
                 conn.Open();
                 SqlCommand cmd = conn.CreateCommand();
-                int apply = startIndex + pageSize + 1;
+                int endIndex = startIndex + pageSize + 1;
 
                 cmd.CommandText = String.Format("SELECT COUNT(*) AS Rows FROM {0}", GROUPS_TABLE);
                 SqlDataReader rdr = cmd.ExecuteReader();
@@ -327,13 +327,13 @@ namespace obviLor.Controllers.Managers
                 rdr.Close();
                 
                 cmd = conn.CreateCommand();
-                // startIndex and apply are ints, so they are formatted into the SQL text rather
+                // startIndex and endIndex are ints, so they are formatted into the SQL text rather
                 // than passed as parameters.
                 cmd.CommandText = String.Format("SELECT * FROM (SELECT ROW_NUMBER() OVER (ORDER BY {0}) AS RowNum, * FROM {1}) AS RowConstrainedResult WHERE RowNum > {2} AND RowNum < {3} ORDER BY RowNum;", 
                     NAME,
                     GROUPS_TABLE, 
                     startIndex, 
-                    apply);
+                    endIndex);
 
                 rdr = cmd.ExecuteReader();
 
@@ -455,14 +455,14 @@ namespace obviLor.Controllers.Managers
                     {
                         using (PrincipalSearchResult<Principal> members = group.GetMembers(true))
                         {
-                            foreach (Principal par in members)
+                            foreach (Principal member in members)
                             {
                                 users.Add(new UserReturnModel
                                 {
-                                    Username = par.SamAccountName,
-                                    Id = par.Sid.ToString()
+                                    Username = member.SamAccountName,
+                                    Id = member.Sid.ToString()
                                 });
-                                par.Dispose();
+                                member.Dispose();
                             }
                         }
                     }

@@ -104,7 +104,7 @@ namespace obviLor.Controllers.Managers
 
         }
 
-        private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(TemplateMgr));
+        private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(MemberMgr));
         private static HashSet<int> processingTemplates = new HashSet<int>();
 
         public static MemberMgr Instance { get; } = new MemberMgr();
@@ -129,6 +129,6 @@ namespace obviLor.Controllers.Managers
 
         private const string USER_MEM_TABLE = "UserMembership";
         private const string CHILD_USER_ID = "CHILD_USER_ID";
-        private const string PARAM_USER_GROUP_ID = "@CHILD_USER_ID";
+        private const string PARAM_CHILD_USER_ID = "@CHILD_USER_ID";
     }
 }

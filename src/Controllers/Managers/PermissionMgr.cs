@@ -471,7 +471,7 @@ namespace obviLor.Controllers.Managers
             return node;
         }
 
-        private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(TemplateMgr));
+        private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(PermissionMgr));
         private static HashSet<int> processingTemplates = new HashSet<int>();
 
         /// <summary>
@@ -495,7 +495,7 @@ namespace obviLor.Controllers.Managers
 
         private const string USER_MEM_TABLE = "UserMembership";
         private const string CHILD_USER_ID = "CHILD_USER_ID";
-        private const string PARAM_USER_GROUP_ID = "@CHILD_USER_ID";
+        private const string PARAM_CHILD_USER_ID = "@CHILD_USER_ID";
 
         private const string POD_PERMISSIONS_TABLE = "PodPermissions";
         private const string TEMPLATES_PERMISSIONS_TABLE = "TemplatePermissions";
