@@ -419,7 +419,7 @@ namespace obviLor.Controllers.Managers
                     $"SET {HAS_LOCAL_REFS}={PARAM_HAS_LOCAL_REFS} " +
                     $"WHERE {POD_ID}={PARAM_POD_ID}";
                 SetParam(cmd, PARAM_HAS_LOCAL_REFS, System.Data.SqlDbType.Bit, hasLocalRefs);
-                SetParam(cmd, POD_ID, System.Data.SqlDbType.Int, id);
+                SetParam(cmd, PARAM_POD_ID, System.Data.SqlDbType.Int, id);
                 await cmd.ExecuteNonQueryAsync();
             }
         }
@@ -772,9 +772,9 @@ namespace obviLor.Controllers.Managers
 
             string newPath = path[path.Length - 1] == '/' ? path.Substring(0, path.Length - 1) : path;
 
-            var lastException = newPath.LastIndexOf('/');
-            string enclosingFolder = lastException >= 0 ? newPath.Substring(0, lastException + 1) : "";
-            string name = newPath.Substring(lastException + 1);
+            var lastSlash = newPath.LastIndexOf('/');
+            string enclosingFolder = lastSlash >= 0 ? newPath.Substring(0, lastSlash + 1) : "";
+            string name = newPath.Substring(lastSlash + 1);
 
             using (SqlConnection conn = new SqlConnection(connStr()))
             {
@@ -1474,12 +1474,12 @@ namespace obviLor.Controllers.Managers
                 // from the database, depending on configuration. The list is the one that
                 // updatePodPermissions left in permissionUpdate, which may be the folder's and not
                 // the one sent in.
-                bool AD = ConfigManager.Instance.UseAD;
+                bool useAD = ConfigManager.Instance.UseAD;
                 foreach (Permissions perm in permissionUpdate.Permissions)
                 {
                     if (perm.Group != null)
                     {
-                        if (AD)
+                        if (useAD)
                         {
                             GroupMgr.Instance.populateAdGroup(perm.Group);
                         }
@@ -1588,7 +1588,7 @@ namespace obviLor.Controllers.Managers
                     string fieldName = p.Group == null ? USER_ID : GROUP_ID;
                     string paramName = "@" + fieldName;
 
-                    string VALUE = p.Group == null ? p.User.Id : p.Group.Id;
+                    string ownerId = p.Group == null ? p.User.Id : p.Group.Id;
 
                     // Each entry gets parameter names ending in its position, so the statements in
                     // one batch don't clash. The second entry, for example, uses @PodId1, @UserId1
@@ -1601,7 +1601,7 @@ namespace obviLor.Controllers.Managers
                     cmd.Parameters.Add(PARAM_POD_PERM_ID + count, System.Data.SqlDbType.Int);
                     cmd.Parameters[PARAM_POD_PERM_ID + count].Value = permissionUpdate.Id;
                     cmd.Parameters.Add(paramName + count, System.Data.SqlDbType.NVarChar);
-                    cmd.Parameters[paramName + count].Value = VALUE;
+                    cmd.Parameters[paramName + count].Value = ownerId;
                     cmd.Parameters.Add(PARAM_READ + count, System.Data.SqlDbType.Bit);
                     cmd.Parameters[PARAM_READ + count].Value = p.Read;
                     cmd.Parameters.Add(PARAM_WRITE + count, System.Data.SqlDbType.Bit);
@@ -1622,12 +1622,12 @@ namespace obviLor.Controllers.Managers
         /// Loads the permission rows for one item and replaces their bare ids with full group or
         /// user records.
         /// </summary>
-        private void populatePod(PodFile t, SqlConnection conn)
+        private void populatePod(PodFile pod, SqlConnection conn)
         {
             SqlCommand cmd = conn.CreateCommand();
             cmd.CommandText = $"SELECT * FROM {POD_PERMISSION_TABLE} WHERE {POD_PERM_ID}={PARAM_POD_PERM_ID};";
             cmd.Parameters.Add(PARAM_POD_PERM_ID, System.Data.SqlDbType.Int);
-            cmd.Parameters[PARAM_POD_PERM_ID].Value = t.Id;
+            cmd.Parameters[PARAM_POD_PERM_ID].Value = pod.Id;
             SqlDataReader rdr = cmd.ExecuteReader();
             List<Permissions> permissionList = new List<Permissions>();
 
@@ -1654,7 +1654,7 @@ namespace obviLor.Controllers.Managers
                 }
             }
 
-            t.Permissions = permissionList.ToArray();
+            pod.Permissions = permissionList.ToArray();
         }
 
         /// <summary>

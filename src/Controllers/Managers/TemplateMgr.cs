@@ -193,10 +193,10 @@ namespace obviLor.Controllers.Managers
                     await rdr.ReadAsync();
                     // An existing template is returned as it was read: it is not purified and its
                     // permissions are not loaded.
-                    CreateTemplateResult template2 = new CreateTemplateResult(readTemplate(rdr));
-                    template2.Replace = true;
+                    CreateTemplateResult existing = new CreateTemplateResult(readTemplate(rdr));
+                    existing.Replace = true;
                     rdr.Close();
-                    return template2;
+                    return existing;
                 }
                 rdr.Close();
 
@@ -259,11 +259,11 @@ namespace obviLor.Controllers.Managers
                 {
                     return null;
                 }
-                CreateTemplateResult template1 = new CreateTemplateResult(readTemplate(rdr));
+                CreateTemplateResult created = new CreateTemplateResult(readTemplate(rdr));
                 rdr.Close();
 
                 if (purify) {
-                    template1.Purify();
+                    created.Purify();
                 }
 
                 // Create related template wrapped permission row
@@ -272,16 +272,16 @@ namespace obviLor.Controllers.Managers
                     "VALUES" +
                     $"({PARAM_TEMPLATE_PERM_ID});";
                 cmd.Parameters.Add(PARAM_TEMPLATE_PERM_ID, SqlDbType.Int);
-                cmd.Parameters[PARAM_TEMPLATE_PERM_ID].Value = template1.Id;
+                cmd.Parameters[PARAM_TEMPLATE_PERM_ID].Value = created.Id;
                 cmd.ExecuteNonQuery();
 
                 // Fetch new permissions -- pulling any from the parent directory
-                Template parentTemplate = getTemplateFolderByPath(template1.Path, conn);
+                Template parentTemplate = getTemplateFolderByPath(created.Path, conn);
                 if (parentTemplate != null)
                 {
                     WrappedPermission permissionUpdate = new WrappedPermission
                     {
-                        Id = template1.Id.ToString(),
+                        Id = created.Id.ToString(),
                         isPrivate = parentTemplate.isPrivate,
                         Permissions = parentTemplate.Permissions
                     };
@@ -289,15 +289,15 @@ namespace obviLor.Controllers.Managers
                     // A new WrappedPermission starts with isSeparate false.
                     // updateTemplatePermissions therefore copies the parent's permissions and
                     // privacy onto the new template, overwriting the values set just above.
-                    updateTemplatePermissions(permissionUpdate, template1, conn);
-                    template1.Permissions = permissionUpdate.Permissions;
+                    updateTemplatePermissions(permissionUpdate, created, conn);
+                    created.Permissions = permissionUpdate.Permissions;
                 } 
                 else
                 {
-                    template1.Permissions = new Permissions[0];
+                    created.Permissions = new Permissions[0];
                 }
                 conn.Close();
-                return template1;
+                return created;
             }
         }
 
@@ -507,8 +507,8 @@ namespace obviLor.Controllers.Managers
             #region Init
             PagedResult<Template> templates = new PagedResult<Template>();
             templates.PageSize = pageSize;
-            List<Template> temps = new List<Template>();
-            templates.Data = temps;
+            List<Template> data = new List<Template>();
+            templates.Data = data;
             SqlConnection conn = new SqlConnection(connStr());
             try
             {
@@ -517,9 +517,8 @@ namespace obviLor.Controllers.Managers
                 #region Rows ** Result
                 SqlCommand cmd = conn.CreateCommand();
                 // Both bounds are put into the SQL text because they are integers. The window is
-                // startIndex <= RowNum < startIndex + pageSize + 1. ROW_NUMBER starts at 1, so
-                // with startIndex 1 and pageSize 10 the query returns rows 1 to 10, which is 10
-                // rows. With startIndex 0 it returns up to 11 rows, numbered 1 to 10.
+                // startIndex < RowNum < startIndex + pageSize + 1. ROW_NUMBER starts at 1, so
+                // with startIndex 0 and pageSize 10 the query returns rows 1 to 10.
                 int endIndex = startIndex + pageSize + 1;
 
                 // Both the count and the page query filter on the exact path, so null and ""
@@ -530,12 +529,12 @@ namespace obviLor.Controllers.Managers
                 cmd.Parameters[PARAM_TEMPLATE_PATH].Value = path;
                 rdr = cmd.ExecuteReader();
 
-                int totalRows0 = 0;
+                int totalRows = 0;
                 while (rdr.Read())
                 {
-                    totalRows0 = (int)rdr["Rows"];
+                    totalRows = (int)rdr["Rows"];
                 }
-                templates.TotalNumItems = totalRows0;
+                templates.TotalNumItems = totalRows;
                 // A pageSize of zero throws DivideByZeroException at this line. For example,
                 // startIndex 20 with pageSize 10 gives PageNum 2.
                 templates.PageNum = startIndex / pageSize;
@@ -556,14 +555,14 @@ namespace obviLor.Controllers.Managers
                 while (rdr.Read())
                 {
                     Template template = readTemplate(rdr);
-                    temps.Add(template);
+                    data.Add(template);
                 }
                 rdr.Close();
                 #endregion
                 #region Deep Properties
                 if (deep)
                 {
-                    foreach (Template template in temps)
+                    foreach (Template template in data)
                     {
                         getDatasources(conn, template);
                         getVariables(conn, template);
@@ -575,7 +574,7 @@ namespace obviLor.Controllers.Managers
                 }
                 #endregion
                 #region Populate Template Permissions
-                foreach (Template template in temps)
+                foreach (Template template in data)
                 {
                     populateTemplatePermissions(template, conn);
                 }
@@ -1302,15 +1301,15 @@ namespace obviLor.Controllers.Managers
         /// Updates a template's persmissions with the provided permission object.
         /// </summary>
         /// <param name="permissionUpdate">the <see cref="WrappedPermission"/> object holding the new private and permissions information</param>
-        /// <param name="temp">the template to update</param>
+        /// <param name="template">the template to update</param>
         /// <param name="conn">SQL connection</param>
-        public void updateTemplatePermissions(WrappedPermission permissionUpdate, Template temp, SqlConnection conn) {
+        public void updateTemplatePermissions(WrappedPermission permissionUpdate, Template template, SqlConnection conn) {
 
             // When the target is not separate, the values passed in are replaced. The target
             // inherits the Permissions and isPrivate of the folder that contains it. At the root
             // there is no such folder, so the target becomes public with no entries.
             if (!permissionUpdate.isSeparate) {
-                Template parentTemplate = getTemplateFolderByPath(temp.Path, conn);
+                Template parentTemplate = getTemplateFolderByPath(template.Path, conn);
                 if (parentTemplate != null) {
                     permissionUpdate.Permissions = parentTemplate.Permissions;
                     permissionUpdate.isPrivate = parentTemplate.isPrivate;
