@@ -76,9 +76,9 @@ namespace obviLor.Controllers
         [SwaggerResponse(HttpStatusCode.OK, Type = typeof(CreatePodFileResult))]
         public async Task<IHttpActionResult> CreatePodFile(CreatePodFile podFile)
         {
-            bool canDoThing = PermissionMgr.Instance.UserHasPermissionPod(podFile.Path, User.Identity.GetUserId(),
+            bool hasPermForAction = PermissionMgr.Instance.UserHasPermissionPod(podFile.Path, User.Identity.GetUserId(),
                 PermissionEnum.WRITE);
-            if (!canDoThing)
+            if (!hasPermForAction)
                 throw CapabilityException("User does not have permissions to write on given folder.");
             if (!ModelState.IsValid)
             {
@@ -120,10 +120,10 @@ namespace obviLor.Controllers
         [SwaggerResponse(HttpStatusCode.InternalServerError, "Error uploading file")]
         public async Task<IHttpActionResult> PostPodFile(int id, [FromUri] bool replace = false)
         {
-            bool canDoThing = PermissionMgr.Instance.UserHasPermissionByPodOnFolder(
+            bool hasPermForAction = PermissionMgr.Instance.UserHasPermissionByPodOnFolder(
                 id, User.Identity.GetUserId(), PermissionEnum.WRITE);
 
-            if (!canDoThing)
+            if (!hasPermForAction)
                 throw CapabilityException("User does not have permissions to write on given folder.");
 
             if (!Request.Content.IsMimeMultipartContent())
@@ -166,7 +166,7 @@ namespace obviLor.Controllers
             if (clearTask != null) await clearTask;
             try {
                 // a failed read of the upload restores the replaced file like a failed processing
-                var sc = handlerForMultiPartWithCLRF();
+                var sc = handlerForMultiPartWithCRLF();
                 await sc.ReadAsMultipartAsync(streamProvider);
                 await PodMgr.Instance.processPodFile(id, false);
                 if (exists & replace) File.Delete(filePath + ".old");
@@ -307,8 +307,8 @@ namespace obviLor.Controllers
             // check perms on each pod
             foreach (int id in ids)
             {
-                bool canDo = PermissionMgr.Instance.UserHasPermissionPod(id, User.Identity.GetUserId(), PermissionEnum.READ);
-                if (!canDo)
+                bool hasPermForAction = PermissionMgr.Instance.UserHasPermissionPod(id, User.Identity.GetUserId(), PermissionEnum.READ);
+                if (!hasPermForAction)
                     throw CapabilityException("User does not have permissions to read on given pod.");
             }
 
@@ -334,8 +334,8 @@ namespace obviLor.Controllers
         [CustomAuthorize]
         public async Task<IHttpActionResult> DeletePodFileDirectory(int id)
         {
-            bool canDoThing = PermissionMgr.Instance.UserHasPermissionPod(id, User.Identity.GetUserId(), PermissionEnum.WRITE);
-            if (!canDoThing)
+            bool hasPermForAction = PermissionMgr.Instance.UserHasPermissionPod(id, User.Identity.GetUserId(), PermissionEnum.WRITE);
+            if (!hasPermForAction)
                 throw CapabilityException("User does not have permissions to read on given pod.");
 
 
@@ -354,8 +354,8 @@ namespace obviLor.Controllers
         [CustomAuthorize]
         public IHttpActionResult DeletePodFile(int id)
         {
-            bool canDoThing = PermissionMgr.Instance.UserHasPermissionPod(id, User.Identity.GetUserId(), PermissionEnum.WRITE);
-            if (!canDoThing)
+            bool hasPermForAction = PermissionMgr.Instance.UserHasPermissionPod(id, User.Identity.GetUserId(), PermissionEnum.WRITE);
+            if (!hasPermForAction)
                 throw CapabilityException("User does not have permissions to read on given pod.");
 
             var podFile = PodMgr.Instance.getPodFile(id, false, false);

@@ -79,9 +79,9 @@ namespace obviLor.Controllers
         [SwaggerResponse(HttpStatusCode.OK, Type = typeof(CreateTemplateResult))]
         public async Task<IHttpActionResult> CreateTemplate(CreateTemplate template)
         {
-            bool canDoThing = PermissionMgr.Instance.UserHasPermissionTemplate(template.Path, User.Identity.GetUserId(),
+            bool hasPermForAction = PermissionMgr.Instance.UserHasPermissionTemplate(template.Path, User.Identity.GetUserId(),
                 PermissionEnum.WRITE);
-            if (!canDoThing)
+            if (!hasPermForAction)
                 throw CapabilityException("User does not have permissions to write on given folder.");
             if (!ModelState.IsValid)
             {
@@ -121,10 +121,10 @@ namespace obviLor.Controllers
         [SwaggerResponse(HttpStatusCode.InternalServerError, "Error uploading file")]
         public async Task<IHttpActionResult> PostTemplate(int id, [FromUri] bool replace = false)
         {
-            bool canDoThing = PermissionMgr.Instance.UserHasPermissionByTemplateOnFolder(
+            bool hasPermForAction = PermissionMgr.Instance.UserHasPermissionByTemplateOnFolder(
                 id, User.Identity.GetUserId(), PermissionEnum.WRITE);
 
-            if (!canDoThing)
+            if (!hasPermForAction)
                 throw CapabilityException("User does not have permissions to write on given folder.");
 
             if (!Request.Content.IsMimeMultipartContent())
@@ -160,7 +160,7 @@ namespace obviLor.Controllers
             if (clearTask != null) await clearTask;
             try {
                 // a failed read of the upload restores the replaced file like a failed processing
-                var sc = handlerForMultiPartWithCLRF();
+                var sc = handlerForMultiPartWithCRLF();
                 await sc.ReadAsMultipartAsync(streamProvider);
                 await TemplateMgr.Instance.processTemplate(id);
                 if (exists & replace) File.Delete(filePath + ".old");
@@ -292,8 +292,8 @@ namespace obviLor.Controllers
             if (ids == null) throw new ArgumentNullException(nameof(ids));
             foreach (int id in ids)
             {
-                bool canDo = PermissionMgr.Instance.UserHasPermissionTemplate(id, User.Identity.GetUserId(), PermissionEnum.READ);
-                if (!canDo)
+                bool hasPermForAction = PermissionMgr.Instance.UserHasPermissionTemplate(id, User.Identity.GetUserId(), PermissionEnum.READ);
+                if (!hasPermForAction)
                     throw CapabilityException("User does not have permissions to read on given template.");
             }
 
@@ -317,8 +317,8 @@ namespace obviLor.Controllers
         [CustomAuthorize]
         public async Task<IHttpActionResult> DeleteTemplateDirectory(int id)
         {
-            bool canDoThing = PermissionMgr.Instance.UserHasPermissionTemplate(id, User.Identity.GetUserId(), PermissionEnum.WRITE);
-            if (!canDoThing)
+            bool hasPermForAction = PermissionMgr.Instance.UserHasPermissionTemplate(id, User.Identity.GetUserId(), PermissionEnum.WRITE);
+            if (!hasPermForAction)
                 throw CapabilityException("User does not have permissions to write on given template.");
 
             await TemplateMgr.Instance.deleteDirectory(id);
@@ -335,8 +335,8 @@ namespace obviLor.Controllers
         [CustomAuthorize]
         public IHttpActionResult DeleteTemplate(int id)
         {
-            bool canDoThing = PermissionMgr.Instance.UserHasPermissionTemplate(id, User.Identity.GetUserId(), PermissionEnum.WRITE);
-            if (!canDoThing)
+            bool hasPermForAction = PermissionMgr.Instance.UserHasPermissionTemplate(id, User.Identity.GetUserId(), PermissionEnum.WRITE);
+            if (!hasPermForAction)
                 throw CapabilityException("User does not have permissions to write on given template.");
 
             var template = TemplateMgr.Instance.getTemplate(id, false, false);

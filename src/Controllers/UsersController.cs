@@ -219,9 +219,9 @@ namespace obviLor.Controllers
 
             // The user is reloaded so the returned roles reflect the stored state after both
             // changes.
-            var user2 = await AppUserManager.FindByIdAsync(id);
+            var reloaded = await AppUserManager.FindByIdAsync(id);
 
-            return Ok(GetUserReturnModel(user2));
+            return Ok(GetUserReturnModel(reloaded));
         }
 
         [Route("{id:guid}/deactivate")]
