@@ -70,7 +70,7 @@ namespace obviLor.Controllers
         [HttpPost]
         public IHttpActionResult Logout()
         {
-            Authentication.SignOut("Cookies");
+            Authentication.SignOut(Startup.AuthenticationType);
             return Ok();
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Web;
 
 namespace obviLor.HttpModule
@@ -18,7 +19,7 @@ namespace obviLor.HttpModule
             // Do a check for HTTPS. Return a 403 for insecure communication.
             if (!context.Request.IsSecureConnection)
             {
-                context.Response.StatusCode = 403;
+                context.Response.StatusCode = (int)HttpStatusCode.Forbidden;
                 application.CompleteRequest();
             }
         }
