@@ -19,8 +19,7 @@ namespace obviLor.BusinessLogic
             {
                 basePath += "\\";
             }
-            var filePath = Path.Combine(basePath, path, fileName);
-            return filePath;
+            return Path.Combine(basePath, path, fileName);
         }
 
         /// <summary>
@@ -54,8 +53,7 @@ namespace obviLor.BusinessLogic
             MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(json));
             // Throws a SerializationException when the text is not valid JSON for T; a null json
             // throws before that.
-            T retVal = (T)serializer.ReadObject(ms);
-            return retVal;
+            return (T)serializer.ReadObject(ms);
         }
     }
 }

@@ -25,33 +25,27 @@ namespace obviLor.BusinessLogic
 			
 			if (null != adoDSI)
 			{
-				var csMap = adoDSI.ConnectionString;
-				var factoryClass = adoDSI.FactoryClass;
-
-				return new Datasource { Name = name, ConnectionString = csMap, Type = ADO_TYPE, ClassName = factoryClass };
+				return new Datasource { Name = name, ConnectionString = adoDSI.ConnectionString, Type = ADO_TYPE, ClassName = adoDSI.FactoryClass };
 			}
 
 			var jsonDSI = dsi as JsonDataSourceInfo;
 			if (null != jsonDSI)
 			{
-				var uri = jsonDSI.Url;
-				return new Datasource { Name = name, Uri = uri, Type = JSON_TYPE,
+				return new Datasource { Name = name, Uri = jsonDSI.Url, Type = JSON_TYPE,
 					Username = jsonDSI.Credentials.Username, Password = jsonDSI.Credentials.Password, Domain = jsonDSI.Credentials.Domain };
 			}
 
 			var xmlDSI = dsi as XmlDataSourceInfo;
 			if (null != xmlDSI)
 			{
-				var uri = xmlDSI.Url;
-				return new Datasource { Name = name, Uri = uri, Type = XML_TYPE,
+				return new Datasource { Name = name, Uri = xmlDSI.Url, Type = XML_TYPE,
 					Username = xmlDSI.Credentials.Username, Password = xmlDSI.Credentials.Password, Domain = xmlDSI.Credentials.Domain, SchemaUri = xmlDSI.SchemaUrl };
 			}
 
 			odataDSI = dsi as ODataSourceInfo;
 			if (null != odataDSI)
 			{
-				var uri = odataDSI.Url;
-				return new Datasource { Name = name, Uri = uri, Type = ODATA_TYPE,
+				return new Datasource { Name = name, Uri = odataDSI.Url, Type = ODATA_TYPE,
 					Username = odataDSI.Credentials.Username, Password = odataDSI.Credentials.Password, Domain = odataDSI.Credentials.Domain,
 					ODataProtocol = net.windward.util.StringUtils.getConnectionStringProperty(odataDSI.ConnectionString, "CommunicationProtocol"), ODataVersion = odataDSI.Version.ToString() };
 			}

@@ -13,7 +13,6 @@ namespace obviLor.BusinessLogic
         public static void ObfuscateConnectionString(Datasource ds)
         {
             string orig = ds.ConnectionString;
-            string modded = orig;
             if (orig != null)
             {
                 try
@@ -23,8 +22,7 @@ namespace obviLor.BusinessLogic
                     builder.Password = "********";
                     // The builder writes the string back in its own key order and spelling, so it
                     // may not match the original text apart from the password.
-                    modded = builder.ToString();
-                    ds.ConnectionString = modded;
+                    ds.ConnectionString = builder.ToString();
                 }
                 catch (Exception)
                 {

@@ -192,11 +192,11 @@ namespace obviLor.BusinessLogic
 
 			foreach (var ds in template.Datasources) {
 				
-				var rep = null != ds.Type ? ds.Type.Trim().ToLower() : "";
+				var type = null != ds.Type ? ds.Type.Trim().ToLower() : "";
 				
-				if (DatasourceBuilderMap.ContainsKey(rep))
+				if (DatasourceBuilderMap.ContainsKey(type))
 				{
-					var res = DatasourceBuilderMap[rep].DynamicInvoke(ds) as Tuple<string, IReportDataSource>;
+					var res = DatasourceBuilderMap[type].DynamicInvoke(ds) as Tuple<string, IReportDataSource>;
 					string repTemplateName = res.Item1;
 					IReportDataSource repTemplateDatasource = res.Item2;
 					if (null != variablesMap && variablesMap.Count > 0)
@@ -242,12 +242,12 @@ namespace obviLor.BusinessLogic
 
 			var dsList = new List<DatasetBase>();
 			foreach (var ds in datasets) {
-			    var isStream = LoadEmbeddedOrExternal(ds.Data, ds.Uri);
-                if (null == isStream)
+			    var stream = LoadEmbeddedOrExternal(ds.Data, ds.Uri);
+                if (null == stream)
                 {
                     continue;
                 }
-				var ar = DatasetFactory.ReadPod(isStream, name);
+				var ar = DatasetFactory.ReadPod(stream, name);
 				if (null != ar) dsList.AddRange(ar);
 			}
 			datasource.Datasource.setDatasets(dsList.ToArray());

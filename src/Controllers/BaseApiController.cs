@@ -87,7 +87,7 @@ namespace obviLor.Controllers
                     string inputPath = item.Item1;
                     string nameInArchive = item.Item2;
 
-                    var entry = zip.CreateEntryFromFile(inputPath, nameInArchive);
+                    zip.CreateEntryFromFile(inputPath, nameInArchive);
                 }
             }
 

@@ -77,8 +77,7 @@ namespace obviLor.Controllers
             if (!hasPermission)
                 throw CapabilityException("User does not have permissions to schedule report on given template.");
 
-            ScheduledReport scheduledReport = SchedulerMgr.Instance.scheduleReport(options);
-            return scheduledReport;
+            return SchedulerMgr.Instance.scheduleReport(options);
         }
 
         [Route("updateReportSchedule/{id}")]
@@ -93,8 +92,7 @@ namespace obviLor.Controllers
             if (!hasPermission)
                 throw CapabilityException("User does not have permissions to schedule report on given template.");
 
-            ScheduledReport returned = SchedulerMgr.Instance.updateScheduledReport(id, options);
-            return returned;
+            return SchedulerMgr.Instance.updateScheduledReport(id, options);
         }
 
         [Route("getReportSchedules")]

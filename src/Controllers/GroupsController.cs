@@ -22,8 +22,7 @@ namespace obviLor.Controllers
         [Route(""), HttpGet, CustomAuthorize("GetAllGroups")]
         public PagedResult<GroupModel> GetAllGroups([FromUri] int pageSize = 50, [FromUri]int startIndex = 0)
         {
-            PagedResult<GroupModel> result = GroupMgr.Instance.getGroupsPaged(pageSize, startIndex, true);
-            return result;
+            return GroupMgr.Instance.getGroupsPaged(pageSize, startIndex, true);
         }
         
         [Route(""), HttpPost, CustomAuthorize("CreateGroups")]

@@ -22,16 +22,13 @@ namespace obviLor.Controllers
         [Route(""), HttpGet, CustomAuthorize]
         public IEnumerable<MemberModel> GetAllMembers(string queryParam, bool getGroups, bool getUsers, int size = 100)
         {
-            bool isAD = ConfigManager.Instance.UseAD;
-            if (isAD)
+            if (ConfigManager.Instance.UseAD)
             {
-                IEnumerable<MemberModel> list = ADMgr.Instance.getMembers(queryParam, getGroups, getUsers, size);
-                return list;
+                return ADMgr.Instance.getMembers(queryParam, getGroups, getUsers, size);
             }
             else
             {
-                IEnumerable<MemberModel> list = MemberMgr.Instance.getMembers(queryParam, getGroups, getUsers, size, true);
-                return list;
+                return MemberMgr.Instance.getMembers(queryParam, getGroups, getUsers, size, true);
             }
         }
 

@@ -102,8 +102,7 @@ namespace obviLor.Controllers
             if (!hasPermForAction)
                 throw CapabilityException("User does not have permissions to read on given pod.");
 
-            var podFile = PodMgr.Instance.getPodFile(id, deep: true, purify: true);
-            return podFile;
+            return PodMgr.Instance.getPodFile(id, deep: true, purify: true);
         }
 
         /// <summary>
@@ -255,7 +254,6 @@ namespace obviLor.Controllers
             if (!hasPermForAction)
                 throw CapabilityException("User does not have permissions to write on given pod.");
 
-            bool UseAD = ConfigManager.Instance.UseAD;
             if (!ModelState.IsValid)
             {
                 return BadRequest(ModelState);
@@ -263,7 +261,7 @@ namespace obviLor.Controllers
             else
             {
                 // checks the users that are obtained for AD and assigns the appropriate User resource ids to them
-                if (UseAD)
+                if (ConfigManager.Instance.UseAD)
                 {
                     ADMgr.Instance.checkADPermissions(pod, AppUserManager);
                 }
@@ -319,9 +317,7 @@ namespace obviLor.Controllers
                 var fileName = Path.Combine(PodUploadPath, podFile.Path, podFile.Name);
                 return Tuple.Create(fileName, podFile.Name);
             });
-            var zipContent = ZipStream(fileList);
-            var result = new HttpResponseMessage(HttpStatusCode.OK) {Content = zipContent};
-            return result;
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = ZipStream(fileList) };
         }
 
         /// <summary>
@@ -374,8 +370,7 @@ namespace obviLor.Controllers
         [CustomAuthorize]
         public IEnumerable<string> GetPodFilePaths()
         {
-            var podPaths = PodMgr.Instance.getPodPaths();
-            return podPaths;
+            return PodMgr.Instance.getPodPaths();
         }
     }
 }

@@ -38,14 +38,13 @@ namespace obviLor.Controllers
             // This counts all users, not just this page, so clients can work out how many pages
             // exist.
             var numUsers = AppUserManager.Users.Count();
-            var retval = new PagedResult<UserReturnModel>()
+            return new PagedResult<UserReturnModel>()
             {
                 TotalNumItems = numUsers,
                 PageNum = startIndex/pageSize,
                 PageSize = pageSize,
                 Data = users
             };
-            return retval;
 
         }
 

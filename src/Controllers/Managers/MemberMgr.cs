@@ -83,24 +83,22 @@ namespace obviLor.Controllers.Managers
         /// </summary>
         public static MemberModel readMemberFromGroup(SqlDataReader rdr)
         {
-            var node = new MemberModel()
+            return new MemberModel()
             {
                 Id = (string)rdr[ID],
                 Name = (string)rdr[NAME],
                 isGroup = true
             };
-            return node;
         }
 
         public static MemberModel readMemberFromUser(SqlDataReader rdr)
         {
-            var node = new MemberModel()
+            return new MemberModel()
             {
                 Id = (string)rdr[ID],
                 Name = (string)rdr[USER_NAME],
                 isGroup = false,
             };
-            return node;
 
         }
 

@@ -170,9 +170,8 @@ namespace obviLor.Controllers.Managers
         public bool UserHasPermissionTemplate(int id, string userId, PermissionEnum permission)
         {
             //find if the template is private
-            bool isPrivate = false; ;
             // A template without a WrappedPermissions row reads as public and is allowed.
-            isPrivate = getTemplateisPrivate(id);
+            bool isPrivate = getTemplateisPrivate(id);
 
             //if it is public skip the rest and return true
             if (!isPrivate)
@@ -311,9 +310,8 @@ namespace obviLor.Controllers.Managers
         {
 
             //find if the pod is private
-            bool isPrivate = false;
             // A pod missing from Rdlxs reads as public and is allowed.
-            isPrivate = getPodisPrivate(id);
+            bool isPrivate = getPodisPrivate(id);
 
             //if it is public skip the rest and return true
             if (!isPrivate)
@@ -391,7 +389,7 @@ namespace obviLor.Controllers.Managers
         private Permissions readTemplatePermissions(SqlConnection conn, SqlDataReader rdr)
         {
 
-            var node = new Permissions()
+            var permission = new Permissions()
             {
                 Id = (int)rdr[ID],
                 Read = (bool)rdr[READ],
@@ -417,25 +415,25 @@ namespace obviLor.Controllers.Managers
             // and can never match in hasPermission.
             if (groupId != null)
             {
-                node.Group = new GroupModel()
+                permission.Group = new GroupModel()
                 {
                     Id = groupId
                 };
             }
             else if (userId != null)
             {
-                node.User = new UserReturnModel()
+                permission.User = new UserReturnModel()
                 {
                     Id = userId
                 };
             }
-            return node;
+            return permission;
         }
 
         private Permissions readPodPermissions(SqlConnection conn, SqlDataReader rdr)
         {
 
-            var node = new Permissions()
+            var permission = new Permissions()
             {
                 Id = (int)rdr[ID],
                 Read = (bool)rdr[READ],
@@ -456,19 +454,19 @@ namespace obviLor.Controllers.Managers
 
             if (groupId != null)
             {
-                node.Group = new GroupModel()
+                permission.Group = new GroupModel()
                 {
                     Id = groupId
                 };
             }
             else if (userId != null)
             {
-                node.User = new UserReturnModel()
+                permission.User = new UserReturnModel()
                 {
                     Id = userId
                 };
             }
-            return node;
+            return permission;
         }
 
         private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(PermissionMgr));

@@ -671,15 +671,7 @@ namespace obviLor.Controllers.Managers
                     // singleton, so two such batches started by this process don't interleave.
                     lock (Instance)
                     {
-                        try
-                        {
-                            dr = cmd.ExecuteReader();
-                        }
-                        catch (Exception e)
-                        {
-                            string msg = e.ToString();
-                            throw;
-                        }
+                        dr = cmd.ExecuteReader();
                     }
                     dr.Read();
                     int bodyItemId = (int)dr[BODY_ITEM_ID];
@@ -806,9 +798,9 @@ namespace obviLor.Controllers.Managers
                 SqlCommand cmd = conn.CreateCommand();
                 cmd.CommandText =
                         "SELECT TOP(1)" +
-                        $"   {FULL_BODY_ITEM_NAME} AS {"docletName"}," +
-                        $"   {FULL_POD_FILE_PATH} AS {"podFilePath"}," +
-                        $"   {FULL_POD_FILE_NAME} AS {"podFileName"}" +
+                        $"   {FULL_BODY_ITEM_NAME} AS docletName," +
+                        $"   {FULL_POD_FILE_PATH} AS podFilePath," +
+                        $"   {FULL_POD_FILE_NAME} AS podFileName" +
                         $" FROM {BODY_ITEMS_TABLE}, {PODS_TABLE}" +
                         $" WHERE {FULL_BODY_ITEM_PARENT}={FULL_POD_FILE_ID}" +
                         $" AND {FULL_BODY_ITEM_GUID}={PARAM_BODY_ITEM_GUID}";

@@ -123,7 +123,7 @@ namespace obviLor.Controllers.Managers
                             new List<TemplateVar>( doc.TemplateVars ), templateVar, ( (TemplateVariable)templateVar ).Dataset.Select, 10000, false, null );
                         // Every template variable must have an entry with the same name in
                         // opt.variables. Otherwise rv is null and the next line throws.
-                        ReportVariable rv = Array.Find<ReportVariable>( opt.variables, val => val.Name.Equals( ( (TemplateVariable)templateVar ).Name ) );
+                        ReportVariable rv = Array.Find<ReportVariable>( opt.variables, val => val.Name.Equals( templateVar.Name ) );
                         rv.PossibleVals = vars.ConvertAll<String>( val => val.Text ).ToArray();
                     }
                 }
@@ -162,7 +162,7 @@ namespace obviLor.Controllers.Managers
                             new List<TemplateVar>( doc.TemplateVars ), templateVar, ( (TemplateVariable)templateVar ).Dataset.Select, 100000, false, null );
                         // Every template variable must have an entry with the same name in
                         // t.Variables. Otherwise rv is null and the next line throws.
-                        ReportVariable rv = t.Variables.Find( val => val.Name.Equals( ( (TemplateVariable)templateVar ).Name ) );
+                        ReportVariable rv = t.Variables.Find( val => val.Name.Equals( templateVar.Name ) );
                         rv.PossibleVals = vars.ConvertAll<String>( val => val.Text ).ToArray();
                     }
                 }
@@ -210,8 +210,7 @@ namespace obviLor.Controllers.Managers
                 error = e;
             }
 
-            String name = template.Name;
-            recordReportRun( name, guid.ToString(), options.TemplateId, userName, options.OutputFormat, scheduled, error );
+            recordReportRun( template.Name, guid.ToString(), options.TemplateId, userName, options.OutputFormat, scheduled, error );
 
             return (new ReportRun()
             {

@@ -724,8 +724,7 @@ namespace obviLor.Controllers.Managers
                 }
                 if (rdr[DATASOURCE_REFERENCE] != null && rdr[DATASOURCE_REFERENCE] != DBNull.Value)
                 {
-                    string uri = (string)rdr[DATASOURCE_REFERENCE];
-                    ds.Uri = uri;
+                    ds.Uri = (string)rdr[DATASOURCE_REFERENCE];
                 }
                 ds.Type = (string)rdr[DATASOURCE_TYPE];
                 // A NULL class name becomes an empty string rather than null.
@@ -1478,7 +1477,7 @@ namespace obviLor.Controllers.Managers
         }
 
         private Permissions readPermissions(SqlConnection conn, SqlDataReader rdr) {
-            Permissions permissions = new Permissions
+            Permissions permission = new Permissions
             {
                 Id = (int)rdr[TEMPLATE_ID],
                 Read = (bool)rdr[READ],
@@ -1500,11 +1499,11 @@ namespace obviLor.Controllers.Managers
 
             // fill out user or group on permission
             if (groupId != null) {
-            permissions.Group = new GroupModel { Id = groupId };
+            permission.Group = new GroupModel { Id = groupId };
             } else if (userId != null) {
-            permissions.User = new UserReturnModel { Id = userId };
+            permission.User = new UserReturnModel { Id = userId };
             }
-            return permissions;
+            return permission;
             }
     }
 }
