@@ -514,7 +514,7 @@ namespace obviLor.Controllers.Managers
             {
                 conn.Open();
                 #endregion
-                #region Rows ** Result
+                #region Row count
                 SqlCommand cmd = conn.CreateCommand();
                 // Both bounds are put into the SQL text because they are integers. The window is
                 // startIndex < RowNum < startIndex + pageSize + 1. ROW_NUMBER starts at 1, so
