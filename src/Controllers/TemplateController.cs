@@ -303,8 +303,7 @@ namespace obviLor.Controllers
                 var fileName = Path.Combine(TemplateUploadPath, template.Path, template.Name);
                 return Tuple.Create(fileName, template.Name);
             });
-            var result = new HttpResponseMessage(HttpStatusCode.OK) { Content = ZipStream(fileList) };
-            return result;
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = ZipStream(fileList) };
         }
 
         /// <summary>
